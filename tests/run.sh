@@ -1,0 +1,9 @@
+#!/usr/bin/env bash
+# Builds everything and runs the tests under Mono inside Xvfb. Usage: bash tests/run.sh
+set -euo pipefail
+cd "$(dirname "$0")/.."
+if [ -f stubs/win32/build.sh ]; then bash stubs/win32/build.sh; fi
+dotnet build tests/CalveLor.Tests.csproj -nologo -v q
+runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
+export MONO_IOMAP=all LD_LIBRARY_PATH="$PWD/stubs/win32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" tests/bin/Debug/net48/CalveLor.Tests.dll -parallel none -noshadow "$@"
