@@ -26,11 +26,11 @@ namespace CalveLor
         private static extern bool EnumDisplayDevices(string device, int index, ref DisplayDevice info, int flags);
 
         /// <summary>As Screen.DeviceName (\\.\DISPLAYn), which is also SharedDxgiCapture's key.</summary>
-        public string DeviceName { get; private set; }
-        public Rectangle Bounds { get; private set; }
-        public bool Primary { get; private set; }
+        public string DeviceName { get; set; }
+        public Rectangle Bounds { get; set; }
+        public bool Primary { get; set; }
         /// <summary>The CalveLor virtual display (driver CalveLor.Display) rather than a real monitor.</summary>
-        public bool IsVirtual { get; private set; }
+        public bool IsVirtual { get; set; }
 
         /// <summary>All screens from left to right, then top to bottom.</summary>
         public static DisplayInfo[] GetOrderedScreens()
