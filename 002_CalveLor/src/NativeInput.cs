@@ -1,6 +1,6 @@
 /*
  * Host side: injects the controller's mouse and keyboard input into this PC with SendInput, and
- * tells which desktop receives input (the secure Winlogon desktop takes none from a user process).
+ * tells the secure Winlogon desktop (which takes no input from a user process) by its name.
  */
 namespace CalveLor
 {
@@ -8,7 +8,6 @@ namespace CalveLor
     using System.ComponentModel;
     using System.Drawing;
     using System.Runtime.InteropServices;
-    using System.Text;
     using System.Windows.Forms;
 
     internal static class NativeInput
@@ -124,33 +123,10 @@ namespace CalveLor
 
     internal static class InputDesktopState
     {
-        [DllImport("user32.dll", SetLastError = true)]
-        private static extern IntPtr OpenInputDesktop(uint flags, bool inherit, uint access);
-        [DllImport("user32.dll", EntryPoint = "GetUserObjectInformationW", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern bool GetUserObjectInformation(IntPtr handle, int index, StringBuilder info, int length, out int needed);
-        [DllImport("user32.dll")]
-        private static extern bool CloseDesktop(IntPtr desktop);
-
         /// <summary>Winlogon is the secure desktop (lock screen, UAC prompt, Ctrl+Alt+Del).</summary>
         public static bool IsSecureDesktopName(string name)
         {
             return string.Equals(name, "Winlogon", StringComparison.OrdinalIgnoreCase);
-        }
-
-        /// <summary>The name of the desktop that receives input now, "" when it cannot be read.</summary>
-        public static string CurrentName()
-        {
-            IntPtr desktop = OpenInputDesktop(0, false, 0x0001);
-            if (desktop == IntPtr.Zero) return "";
-            try
-            {
-                var name = new StringBuilder(256);
-                return GetUserObjectInformation(desktop, 2, name, name.Capacity * 2, out int needed) ? name.ToString() : "";
-            }
-            finally
-            {
-                CloseDesktop(desktop);
-            }
         }
     }
 }

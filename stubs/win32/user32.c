@@ -92,16 +92,6 @@ BOOL UnhookWindowsHookEx(HANDLE hook) { (void)hook; return 0; }
 BOOL GetCursorInfo(void *info) { (void)info; return 0; }
 HANDLE LoadCursorW(HANDLE instance, intptr_t id) { (void)instance; (void)id; return NULL; }
 
-/* No input desktop can be opened. */
-HANDLE OpenInputDesktop(uint32_t flags, BOOL inherit, uint32_t access) { (void)flags; (void)inherit; (void)access; return NULL; }
-BOOL GetUserObjectInformationW(HANDLE object, int32_t index, void *info, uint32_t length, uint32_t *needed)
-{
-    (void)object; (void)index; (void)info; (void)length;
-    if (needed != NULL) *needed = 0;
-    return 0;
-}
-BOOL CloseDesktop(HANDLE desktop) { (void)desktop; return 0; }
-
 /* No display devices are listed. */
 BOOL EnumDisplayDevicesW(const uint16_t *device, uint32_t index, void *info, uint32_t flags)
 {
