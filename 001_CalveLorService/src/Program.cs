@@ -157,10 +157,10 @@ namespace CalveLorService
             // Both brokers get the service's own directory and are started before the worker
             // thread.
             _inputBroker = new SecureInputBroker(
-                Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName));
+                Path.GetDirectoryName(typeof(Program).Assembly.Location));
             _inputBroker.Start();
             _maintenanceBroker = new MaintenanceBroker(
-                Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName));
+                Path.GetDirectoryName(typeof(Program).Assembly.Location));
             _maintenanceBroker.Start();
 
             // It is a background thread, so it cannot keep the process alive if StopWorker's join
@@ -367,7 +367,7 @@ namespace CalveLorService
             // with --service-agent, in the console session.
             string executable =
                 InstalledMainResolver.FindNewestTrusted(Path.GetDirectoryName(
-                    Process.GetCurrentProcess().MainModule.FileName));
+                    typeof(Program).Assembly.Location));
             _preLogonAgent = SecureProcessLauncher.StartDesktopBroker(
                 executable,
                 (int)sessionId,
@@ -390,7 +390,7 @@ namespace CalveLorService
             if (sessionId >= 0x80000000) return;
             string executable =
                 InstalledMainResolver.FindNewestTrusted(Path.GetDirectoryName(
-                    Process.GetCurrentProcess().MainModule.FileName));
+                    typeof(Program).Assembly.Location));
             // The repair is redone only when the session or the resolved path differs from the
             // last success, with paths compared case-insensitively. A success in session 1
             // followed by a logon to session 2 repairs again. A failure blocks retries for one
@@ -578,7 +578,7 @@ namespace CalveLorService
             try
             {
                 string executable = InstalledMainResolver.FindNewestTrusted(
-                    Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName));
+                    Path.GetDirectoryName(typeof(Program).Assembly.Location));
                 // Started directly by the service with no window, so it runs under the service's
                 // own account.
                 _repairProcess = Process.Start(new ProcessStartInfo
@@ -625,7 +625,7 @@ namespace CalveLorService
             }
 
             string executable = Path.Combine(
-                Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName),
+                Path.GetDirectoryName(typeof(Program).Assembly.Location),
                 "CalveLor.DisplayHost.exe");
             // A missing file throws FileNotFoundException, which the caller turns into a repair
             // attempt.
@@ -710,7 +710,7 @@ namespace CalveLorService
             }
 
             string baseDirectory = Path.GetDirectoryName(
-                Process.GetCurrentProcess().MainModule.FileName);
+                typeof(Program).Assembly.Location);
             string executable = Path.Combine(baseDirectory,
                 "CalveLor.Input.exe");
             // A missing file throws FileNotFoundException, which WorkerLoop turns into a repair
