@@ -2,7 +2,9 @@
  * The service's two named pipes. Each keeps one instance listening at all times and serves one
  * framed request per connection on a pool thread: a command byte and its arguments written with
  * BinaryWriter (UTF-8, length-prefixed strings), answered with a bool ok, an Int32 code and a
- * string message. Every request is refused unless TrustedClientVerifier accepts the caller.
+ * string message. Every request is refused unless TrustedClientVerifier accepts the caller. The
+ * secure input helper (CalveLor.Input.exe) serves its own pipe on the same base, open to SYSTEM and
+ * Administrators only.
  */
 using System;
 using System.ComponentModel;
@@ -21,12 +23,14 @@ namespace CalveLorService
     abstract class PipeBroker : IDisposable
     {
         private readonly string _pipeName;
+        private readonly bool _usersMayConnect;
         private readonly CancellationTokenSource _stop = new CancellationTokenSource();
         protected readonly string ServiceDirectory;
 
-        protected PipeBroker(string pipeName, string serviceDirectory)
+        protected PipeBroker(string pipeName, string serviceDirectory, bool usersMayConnect = true)
         {
             _pipeName = pipeName;
+            _usersMayConnect = usersMayConnect;
             ServiceDirectory = serviceDirectory;
         }
 
@@ -73,7 +77,8 @@ namespace CalveLorService
 
         /// <summary>
         /// Signed-in users may read and write, so non-elevated agents can connect; the verifier then
-        /// decides. Where pipe ACLs don't exist (Mono) the pipe keeps the platform's defaults.
+        /// decides; the helper's pipe leaves them out. Where pipe ACLs don't exist (Mono) the pipe
+        /// keeps the platform's defaults.
         /// </summary>
         private NamedPipeServerStream CreatePipe()
         {
@@ -82,8 +87,9 @@ namespace CalveLorService
                 PipeAccessRights.FullControl, AccessControlType.Allow));
             security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
                 PipeAccessRights.FullControl, AccessControlType.Allow));
-            security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
-                PipeAccessRights.ReadWrite, AccessControlType.Allow));
+            if (_usersMayConnect)
+                security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
+                    PipeAccessRights.ReadWrite, AccessControlType.Allow));
             try
             {
                 return new NamedPipeServerStream(_pipeName, PipeDirection.InOut,
@@ -297,13 +303,13 @@ namespace CalveLorService
     }
 
     /// <summary>
-    /// Serves CalveLor.SecureInput.v1: a command byte, an Int32 length and that many bytes. A
-    /// trusted caller's request is passed unchanged to the secure input helper's pipe and the
-    /// helper's answer is passed back.
+    /// Serves CalveLor.SecureInput.v1: one input per connection, read as SecureInputRequest. A
+    /// trusted caller's input is passed to the secure input helper's pipe and the helper's answer is
+    /// passed back.
     /// </summary>
     sealed class SecureInputBroker : PipeBroker
     {
-        private const string HelperPipeName = "CalveLor.SecureInput.Helper.v1";
+        internal const string HelperPipeName = "CalveLor.SecureInput.Helper.v1";
 
         public SecureInputBroker(string serviceDirectory)
             : base("CalveLor.SecureInput.v1", serviceDirectory)
@@ -312,15 +318,13 @@ namespace CalveLorService
 
         protected override void Handle(NamedPipeServerStream pipe, BinaryReader reader, BinaryWriter writer)
         {
-            byte command = reader.ReadByte();
-            int length = reader.ReadInt32();
-            if (length < 0 || length > 64 * 1024)
+            SecureInputRequest request;
+            try { request = SecureInputRequest.Read(reader); }
+            catch (InvalidDataException ex)
             {
-                Reply(writer, false, 13, "보안 입력 요청이 올바르지 않습니다.");
+                Reply(writer, false, 13, ex.Message);
                 return;
             }
-            byte[] payload = reader.ReadBytes(length);
-            if (payload.Length != length) throw new EndOfStreamException();
             try
             {
                 TrustedClientVerifier.VerifyCaller(pipe, ServiceDirectory);
@@ -334,10 +338,7 @@ namespace CalveLorService
                     using (var helperReader = new BinaryReader(helper, Encoding.UTF8, true))
                     using (var helperWriter = new BinaryWriter(helper, Encoding.UTF8, true))
                     {
-                        helperWriter.Write(command);
-                        helperWriter.Write(length);
-                        helperWriter.Write(payload);
-                        helperWriter.Flush();
+                        request.Write(helperWriter);
                         Reply(writer, helperReader.ReadBoolean(), helperReader.ReadInt32(), helperReader.ReadString());
                     }
                 }
@@ -347,6 +348,65 @@ namespace CalveLorService
                 ServiceLog.Write("보안 입력 요청 실패", ex);
                 Reply(writer, false, ex is UnauthorizedAccessException ? 5 : 0, ex.Message);
             }
+        }
+    }
+
+    /// <summary>
+    /// One input as the agent's SecureInputClient frames it, on the service's pipe and on the
+    /// helper's: a command byte, an Int32 length and the payload. A key (1) carries its Int32
+    /// virtual-key code and a bool for down; a mouse input (2) the Int32 x, y and wheel data and the
+    /// UInt32 flags of the MOUSEINPUT the agent built.
+    /// </summary>
+    sealed class SecureInputRequest
+    {
+        public const byte KeyCommand = 1, MouseCommand = 2;
+        public byte Command;
+        public int VirtualKey, X, Y, Data;
+        public bool Down;
+        public uint Flags;
+
+        /// <summary>
+        /// Throws InvalidDataException for an unknown command or a length that doesn't fit it.
+        /// </summary>
+        public static SecureInputRequest Read(BinaryReader reader)
+        {
+            var request = new SecureInputRequest { Command = reader.ReadByte() };
+            int length = reader.ReadInt32();
+            if (length != (request.Command == KeyCommand ? 5 : request.Command == MouseCommand ? 16 : -1))
+                throw new InvalidDataException("보안 입력 요청이 올바르지 않습니다. (" + request.Command + ")");
+            if (request.Command == KeyCommand)
+            {
+                request.VirtualKey = reader.ReadInt32();
+                request.Down = reader.ReadBoolean();
+            }
+            else
+            {
+                request.X = reader.ReadInt32();
+                request.Y = reader.ReadInt32();
+                request.Data = reader.ReadInt32();
+                request.Flags = reader.ReadUInt32();
+            }
+            return request;
+        }
+
+        public void Write(BinaryWriter writer)
+        {
+            writer.Write(Command);
+            if (Command == KeyCommand)
+            {
+                writer.Write(5);
+                writer.Write(VirtualKey);
+                writer.Write(Down);
+            }
+            else
+            {
+                writer.Write(16);
+                writer.Write(X);
+                writer.Write(Y);
+                writer.Write(Data);
+                writer.Write(Flags);
+            }
+            writer.Flush();
         }
     }
 }

@@ -1,5 +1,5 @@
 /*
- * The service's log file, its input rule, and the two trust decisions it makes: which pipe client
+ * The service's log file, its input injection, and the two trust decisions it makes: which pipe client
  * may use the brokers, and which installed main executable it starts. Both rest on the pinned
  * publisher certificate, checked the same way as the agent's AuthenticodeVerifier.
  */
@@ -50,8 +50,29 @@ namespace CalveLorService
         }
     }
 
+    /// <summary>
+    /// Injects the inputs SecureInputBroker forwards, in the secure input helper, on the desktop the
+    /// helper runs on. Keys are built as the agent's NativeInput builds them, by the same rule.
+    /// </summary>
     static class InputSender
     {
+        private const int InputMouse = 0, InputKeyboard = 1;
+        private const uint KeyExtended = 0x0001, KeyUp = 0x0002, KeyScanCode = 0x0008;
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct MouseInput { public int X; public int Y; public int Data; public uint Flags; public uint Time; public IntPtr Extra; }
+        [StructLayout(LayoutKind.Sequential)]
+        private struct KeyboardInput { public ushort VirtualKey; public ushort ScanCode; public uint Flags; public uint Time; public IntPtr Extra; }
+        [StructLayout(LayoutKind.Explicit)]
+        private struct InputUnion { [FieldOffset(0)] public MouseInput Mouse; [FieldOffset(0)] public KeyboardInput Keyboard; }
+        [StructLayout(LayoutKind.Sequential)]
+        private struct Input { public int Type; public InputUnion Data; }
+
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern uint SendInput(uint count, Input[] inputs, int size);
+        [DllImport("user32.dll", EntryPoint = "MapVirtualKeyW")]
+        private static extern uint MapVirtualKey(uint code, uint mapType);
+
         /// <summary>
         /// Every key is injected by its virtual-key code, the Windows keys and letters included;
         /// no key is sent as a bare scan code.
@@ -59,6 +80,47 @@ namespace CalveLorService
         public static bool ShouldUseScanCode(int virtualKey)
         {
             return false;
+        }
+
+        /// <summary>
+        /// A key gets its scan code beside the virtual key and the extended flag where the key
+        /// has one; a mouse input is sent as the agent built it. Throws Win32Exception when
+        /// nothing was inserted.
+        /// </summary>
+        public static void Send(SecureInputRequest request)
+        {
+            var input = new Input();
+            if (request.Command == SecureInputRequest.KeyCommand)
+            {
+                ushort scanCode = (ushort)MapVirtualKey((uint)request.VirtualKey, 0);
+                bool byScanCode = ShouldUseScanCode(request.VirtualKey) && scanCode != 0;
+                input.Type = InputKeyboard;
+                input.Data.Keyboard = new KeyboardInput
+                {
+                    VirtualKey = byScanCode ? (ushort)0 : (ushort)request.VirtualKey,
+                    ScanCode = scanCode,
+                    Flags = (request.Down ? 0 : KeyUp) | (IsExtendedKey(request.VirtualKey) ? KeyExtended : 0) |
+                        (byScanCode ? KeyScanCode : 0)
+                };
+            }
+            else
+            {
+                input.Type = InputMouse;
+                input.Data.Mouse = new MouseInput { X = request.X, Y = request.Y, Data = request.Data, Flags = request.Flags };
+            }
+            if (SendInput(1, new[] { input }, Marshal.SizeOf(typeof(Input))) == 0)
+                throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error(), "보안 화면에 입력을 전달하지 못했습니다.");
+        }
+
+        /// <summary>
+        /// The navigation block, the arrows, the Windows and menu keys, numpad divide, Num Lock,
+        /// right Ctrl and right Alt, as in the agent's NativeInput.
+        /// </summary>
+        private static bool IsExtendedKey(int virtualKey)
+        {
+            return (virtualKey >= 0x21 && virtualKey <= 0x28) || virtualKey == 0x2D || virtualKey == 0x2E
+                || (virtualKey >= 0x5B && virtualKey <= 0x5D) || virtualKey == 0x6F || virtualKey == 0x90
+                || virtualKey == 0xA3 || virtualKey == 0xA5;
         }
     }
 

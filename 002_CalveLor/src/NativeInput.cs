@@ -1,6 +1,7 @@
 /*
  * Host side: injects the controller's mouse and keyboard input into this PC with SendInput, and
- * tells the secure Winlogon desktop (which takes no input from a user process) by its name.
+ * tells the secure Winlogon desktop (which takes no input from a user process) by its name; while it
+ * has the input, the input goes to the service's secure input helper instead.
  */
 namespace CalveLor
 {
@@ -8,6 +9,7 @@ namespace CalveLor
     using System.ComponentModel;
     using System.Drawing;
     using System.Runtime.InteropServices;
+    using System.Text;
     using System.Windows.Forms;
 
     internal static class NativeInput
@@ -76,6 +78,11 @@ namespace CalveLor
 
         public static void Key(int virtualKey, bool down)
         {
+            if (InputDesktopState.IsSecureDesktop())
+            {
+                SecureInputClient.Key(virtualKey, down);
+                return;
+            }
             ushort scanCode = (ushort)MapVirtualKey((uint)virtualKey, 0);
             uint flags = (down ? 0 : KeyUp) | (IsExtendedKey(virtualKey) ? KeyExtended : 0);
             bool byScanCode = ShouldUseScanCode(virtualKey) && scanCode != 0;
@@ -112,10 +119,15 @@ namespace CalveLor
             return input;
         }
 
-        /// <summary>Throws when nothing was inserted, e.g. when a higher-integrity window or the
-        /// secure desktop has the input.</summary>
+        /// <summary>Throws when nothing was inserted, e.g. when a higher-integrity window has the
+        /// input. While the secure desktop has it, mouse input goes to the service (keys in Key).</summary>
         private static void Send(Input input)
         {
+            if (input.Type == InputMouse && InputDesktopState.IsSecureDesktop())
+            {
+                SecureInputClient.Mouse(input.Data.Mouse.X, input.Data.Mouse.Y, input.Data.Mouse.Data, input.Data.Mouse.Flags);
+                return;
+            }
             if (SendInput(1, new[] { input }, Marshal.SizeOf(typeof(Input))) == 0)
                 throw new Win32Exception(Marshal.GetLastWin32Error(), "원격 입력을 전달하지 못했습니다.");
         }
@@ -123,10 +135,42 @@ namespace CalveLor
 
     internal static class InputDesktopState
     {
+        private const uint DesktopReadObjects = 0x0001;
+        private const int UoiName = 2, ErrorAccessDenied = 5;
+
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern IntPtr OpenInputDesktop(uint flags, bool inherit, uint desiredAccess);
+        [DllImport("user32.dll", EntryPoint = "GetUserObjectInformationW", CharSet = CharSet.Unicode)]
+        private static extern bool GetUserObjectInformation(IntPtr handle, int index, StringBuilder info, int length, out int needed);
+        [DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr desktop);
+
         /// <summary>Winlogon is the secure desktop (lock screen, UAC prompt, Ctrl+Alt+Del).</summary>
         public static bool IsSecureDesktopName(string name)
         {
             return string.Equals(name, "Winlogon", StringComparison.OrdinalIgnoreCase);
+        }
+
+        public static bool IsSecureDesktop()
+        {
+            return IsSecureDesktopName(GetInputDesktopName());
+        }
+
+        /// <summary>The name of the desktop that receives input, "" when it can't be read. A user's
+        /// process is refused the Winlogon desktop, so access denied means that one has it.</summary>
+        private static string GetInputDesktopName()
+        {
+            IntPtr desktop = OpenInputDesktop(0, false, DesktopReadObjects);
+            if (desktop == IntPtr.Zero) return Marshal.GetLastWin32Error() == ErrorAccessDenied ? "Winlogon" : "";
+            try
+            {
+                var name = new StringBuilder(256);
+                return GetUserObjectInformation(desktop, UoiName, name, name.Capacity * 2, out _) ? name.ToString() : "";
+            }
+            finally
+            {
+                CloseDesktop(desktop);
+            }
         }
     }
 }

@@ -13,6 +13,7 @@
  * All numbers are decimal as the INPUT holds them (mouse dx/dy and mouseData signed; absolute
  * moves carry Windows' 0..65535 normalised coordinates).
  */
+#include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -46,6 +47,21 @@ uint32_t SendInput(uint32_t count, const INPUT *inputs, int32_t size)
     fclose(log);
     return count;
 }
+
+/* No input desktop can be opened (and not for lack of access), so none has a name. */
+HANDLE OpenInputDesktop(uint32_t flags, BOOL inherit, uint32_t access)
+{
+    (void)flags; (void)inherit; (void)access;
+    errno = 0;
+    return NULL;
+}
+BOOL GetUserObjectInformationW(HANDLE object, int32_t index, void *info, uint32_t length, uint32_t *needed)
+{
+    (void)object; (void)index; (void)info; (void)length;
+    if (needed != NULL) *needed = 0;
+    return 0;
+}
+BOOL CloseDesktop(HANDLE desktop) { (void)desktop; return 0; }
 
 /* Keyboard layout: no scan code is known for any key. */
 uint32_t MapVirtualKeyW(uint32_t code, uint32_t mapType) { (void)code; (void)mapType; return 0; }
