@@ -328,25 +328,33 @@ namespace CalveLorService
             try
             {
                 TrustedClientVerifier.VerifyCaller(pipe, ServiceDirectory);
-                using (var helper = new NamedPipeClientStream(".", HelperPipeName, PipeDirection.InOut))
-                {
-                    try { helper.Connect(2000); }
-                    catch (TimeoutException ex)
-                    {
-                        throw new InvalidOperationException("보안 입력 도우미가 응답하지 않습니다.", ex);
-                    }
-                    using (var helperReader = new BinaryReader(helper, Encoding.UTF8, true))
-                    using (var helperWriter = new BinaryWriter(helper, Encoding.UTF8, true))
-                    {
-                        request.Write(helperWriter);
-                        Reply(writer, helperReader.ReadBoolean(), helperReader.ReadInt32(), helperReader.ReadString());
-                    }
-                }
+                Forward(request, writer);
             }
             catch (Exception ex)
             {
                 ServiceLog.Write("보안 입력 요청 실패", ex);
                 Reply(writer, false, ex is UnauthorizedAccessException ? 5 : 0, ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Passes the input to the helper's pipe and the helper's answer to the writer.
+        /// </summary>
+        internal static void Forward(SecureInputRequest request, BinaryWriter writer)
+        {
+            using (var helper = new NamedPipeClientStream(".", HelperPipeName, PipeDirection.InOut))
+            {
+                try { helper.Connect(2000); }
+                catch (TimeoutException ex)
+                {
+                    throw new InvalidOperationException("보안 입력 도우미가 응답하지 않습니다.", ex);
+                }
+                using (var helperReader = new BinaryReader(helper, Encoding.UTF8, true))
+                using (var helperWriter = new BinaryWriter(helper, Encoding.UTF8, true))
+                {
+                    request.Write(helperWriter);
+                    Reply(writer, helperReader.ReadBoolean(), helperReader.ReadInt32(), helperReader.ReadString());
+                }
             }
         }
     }
