@@ -498,8 +498,7 @@ sealed partial class AdminMainForm : Form
                 if(answer==DialogResult.Yes)
                 {
                     string downloaded=await AppUpdater.DownloadReleaseAsync(release);
-                    // A downloaded update restarts in background mode, unlike a user-selected
-                    // version switch.
+                    // The replacement starts with --autostart, as every replacement does.
                     BeginReplacement(downloaded,true);
                     return;
                 }
@@ -524,7 +523,7 @@ sealed partial class AdminMainForm : Form
         _replacementStarting=true;
         try
         {
-            string currentPath=System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+            string currentPath=Application.ExecutablePath;
             AppUpdater.StartReplacement(executablePath,currentPath,startInBackground);
             // `_reallyExit` lets `OnClosing` allow the coming close. The close is delayed 500 ms
             // on the UI thread by a one-shot Windows Forms timer.

@@ -82,7 +82,7 @@ namespace CalveLor
                     // An interactive second launch sends its own path and version to the running
                     // instance, and an "ERROR|" reply is shown only if switching to a legacy
                     // instance also fails; every such exit returns 4.
-                    if (!acquired) { if (!startup) { string status = SingleInstanceCoordinator.RequestInstall(Process.GetCurrentProcess().MainModule.FileName, "0.9.89"); if (status.StartsWith("ERROR|", StringComparison.Ordinal) && !LegacyInstanceSwitcher.TrySwitchToCurrentFile()) MessageBox.Show(status.Substring(6), "CalveLor 0.9.89", MessageBoxButtons.OK, MessageBoxIcon.Warning); } AppLog.Info(installUpdate ? "업데이트 후 단일 실행 잠금 획득 실패 · 서비스 복구 대기" : "이미 실행 중인 CalveLor 감지"); return 4; }
+                    if (!acquired) { if (!startup) { string status = SingleInstanceCoordinator.RequestInstall(Application.ExecutablePath, "0.9.89"); if (status.StartsWith("ERROR|", StringComparison.Ordinal) && !LegacyInstanceSwitcher.TrySwitchToCurrentFile()) MessageBox.Show(status.Substring(6), "CalveLor 0.9.89", MessageBoxButtons.OK, MessageBoxIcon.Warning); } AppLog.Info(installUpdate ? "업데이트 후 단일 실행 잠금 획득 실패 · 서비스 복구 대기" : "이미 실행 중인 CalveLor 감지"); return 4; }
                     try { LegacyInstallCleanup.Run(); } catch (Exception ex) { AppLog.Error("구버전 설치 파일 정리 실패", ex); }
                     Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
                     // The coordinator is created after the form so it can take
@@ -107,7 +107,7 @@ namespace CalveLor
         /// </summary>
         public static bool EnsureManagedCopy(string[] args)
         {
-            string current=Path.GetFullPath(Process.GetCurrentProcess().MainModule.FileName);
+            string current=Path.GetFullPath(Application.ExecutablePath);
             string managed=Path.GetFullPath(AppPaths.CurrentInstalledExecutable);
             // Compared case-insensitively, as Windows paths are.
             if(String.Equals(current,managed,StringComparison.OrdinalIgnoreCase))return false;

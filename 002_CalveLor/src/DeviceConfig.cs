@@ -160,7 +160,7 @@ namespace CalveLor {
             using (var key = Registry.CurrentUser.CreateSubKey(RegistryPath))
                 key.SetValue(RegistryConfigValue, protectedBytes, RegistryValueKind.Binary);
             SaveMachine(this);
-            string exe = Process.GetCurrentProcess().MainModule.FileName;
+            string exe = System.Windows.Forms.Application.ExecutablePath;
             ElevatedAutoStart.Register(exe);
         }
     }
@@ -188,7 +188,7 @@ namespace CalveLor {
         public static int Run() {
             if (!ProcessPrivilege.IsElevatedOrSystem()) return 5;
             try {
-                string source = Path.GetFullPath(Process.GetCurrentProcess().MainModule.FileName);
+                string source = Path.GetFullPath(System.Windows.Forms.Application.ExecutablePath);
                 AuthenticodeVerifier.VerifyCalveLorPublisher(source);
                 string current = AppPaths.CurrentInstalledExecutable;
                 // Paths are compared after GetFullPath and without case. So a copy run from
@@ -243,7 +243,7 @@ namespace CalveLor {
         public static int Run(int oldProcessId) {
             if (!ProcessPrivilege.IsElevatedOrSystem()) return 5;
             try {
-                string maintenanceExecutable = Process.GetCurrentProcess().MainModule.FileName;
+                string maintenanceExecutable = System.Windows.Forms.Application.ExecutablePath;
                 AuthenticodeVerifier.VerifyCalveLorPublisher(maintenanceExecutable);
                 if (!AppUpdater.EnsureProcessExitForReplacement(oldProcessId)) {
                     throw new InvalidOperationException(
@@ -324,13 +324,13 @@ namespace CalveLor {
         /// be read, the result is false.
         /// </summary>
         public static bool IsRunningRecovery() {
-            try { return string.Equals(Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName), RecoveryFileName, StringComparison.OrdinalIgnoreCase); }
+            try { return string.Equals(Path.GetFileName(System.Windows.Forms.Application.ExecutablePath), RecoveryFileName, StringComparison.OrdinalIgnoreCase); }
             catch { return false; }
         }
 
         public static void RestoreMainIfRunningRecovery() {
             if (!IsRunningRecovery()) return;
-            string current = Process.GetCurrentProcess().MainModule.FileName;
+            string current = System.Windows.Forms.Application.ExecutablePath;
             CopyCurrentAtomically(current, AppPaths.CurrentInstalledExecutable);
         }
 
@@ -341,7 +341,7 @@ namespace CalveLor {
         public static void EnsureInstalled() {
             if (!ProcessPrivilege.IsElevatedOrSystem())
                 throw new UnauthorizedAccessException("복구 작업 설치에는 SYSTEM 권한이 필요합니다.");
-            string source = Path.GetFullPath(Process.GetCurrentProcess().MainModule.FileName);
+            string source = Path.GetFullPath(System.Windows.Forms.Application.ExecutablePath);
             string recovery = Path.Combine(AppPaths.InstallDirectory, RecoveryFileName);
             if (!string.Equals(source, Path.GetFullPath(recovery),
                 StringComparison.OrdinalIgnoreCase)) {

@@ -29,13 +29,7 @@ namespace CalveLor
     {
         public static async Task<TlsConnection> ConnectTlsAsync(string host, int port, CancellationToken token)
         {
-            string setting = Environment.GetEnvironmentVariable("CALVELOR_SERVER");
-            int colon = string.IsNullOrEmpty(setting) ? -1 : setting.LastIndexOf(':');
-            if (colon > 0)
-            {
-                host = setting.Substring(0, colon);
-                port = int.Parse(setting.Substring(colon + 1));
-            }
+            ApplyServerSetting(ref host, ref port);
             var client = new TcpClient { NoDelay = true };
             try
             {
@@ -59,6 +53,18 @@ namespace CalveLor
             {
                 client.Close();
                 throw;
+            }
+        }
+
+        /// <summary>CALVELOR_SERVER=host:port, when set, replaces the endpoint a caller names.</summary>
+        public static void ApplyServerSetting(ref string host, ref int port)
+        {
+            string setting = Environment.GetEnvironmentVariable("CALVELOR_SERVER");
+            int colon = string.IsNullOrEmpty(setting) ? -1 : setting.LastIndexOf(':');
+            if (colon > 0)
+            {
+                host = setting.Substring(0, colon);
+                port = int.Parse(setting.Substring(colon + 1));
             }
         }
 

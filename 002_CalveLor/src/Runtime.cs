@@ -37,7 +37,21 @@ namespace CalveLor {
     /// x86 Program Files.
     /// </summary>
     internal static class AppPaths {
-        public static readonly string InstallDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "CalveLor");
+        public static readonly string InstallDirectory = Path.Combine(ProgramFilesDirectory, "CalveLor");
+        /// <summary>
+        /// Windows always names Program Files; Mono names none. Then the ProgramFiles environment
+        /// variable (the one Windows sets) is used, else the working directory, which is put into
+        /// that variable so that the copy started from the install folder finds the same folder.
+        /// </summary>
+        private static string ProgramFilesDirectory {
+            get {
+                string folder = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+                if (folder.Length > 0) return folder;
+                folder = Environment.GetEnvironmentVariable("ProgramFiles");
+                if (string.IsNullOrEmpty(folder)) Environment.SetEnvironmentVariable("ProgramFiles", folder = Environment.CurrentDirectory);
+                return folder;
+            }
+        }
         public static readonly string UpdateCacheDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalveLor", "Updates");
 
         /// <summary>
@@ -63,15 +77,15 @@ namespace CalveLor {
         /// them.
         /// </summary>
         public static string ServiceExecutable {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "CalveLor", "CalveLor.Service.exe"); }
+            get { return Path.Combine(ProgramFilesDirectory, "CalveLor", "CalveLor.Service.exe"); }
         }
 
         public static string InputHelperExecutable {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "CalveLor", "CalveLor.Input.exe"); }
+            get { return Path.Combine(ProgramFilesDirectory, "CalveLor", "CalveLor.Input.exe"); }
         }
 
         public static string DisplayHostExecutable {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "CalveLor", "CalveLor.DisplayHost.exe"); }
+            get { return Path.Combine(ProgramFilesDirectory, "CalveLor", "CalveLor.DisplayHost.exe"); }
         }
 
         /// <summary>
@@ -107,7 +121,7 @@ namespace CalveLor {
         public static void Run() {
             // Full path of the running image: it is what auto-start is pointed at and what must
             // survive deletion.
-            string current = Path.GetFullPath(Process.GetCurrentProcess().MainModule.FileName);
+            string current = Path.GetFullPath(Application.ExecutablePath);
             try {
                 ElevatedAutoStart.Register(current);
             }
@@ -467,6 +481,8 @@ namespace CalveLor {
         public string Sha256 { get; set; }
         public int ProtocolMajor { get; set; }
         public string MinimumCompatibleVersion { get; set; }
+        /// <summary>The tag a release is announced under: its version.</summary>
+        public string TagName { get { return Version; } }
     }
 
     /// <summary>

@@ -64,7 +64,7 @@ namespace CalveLor {
             // 100 ms. EnsureProcessExitForReplacement must then report success for its id within
             // the 100 and 5000 limits, and the worker must really exit within one more second. A
             // null process handle also counts as a failure.
-            string currentExecutable = Process.GetCurrentProcess().MainModule.FileName;
+            string currentExecutable = Application.ExecutablePath;
             using (var exitProbe = Process.Start(new ProcessStartInfo {
                 FileName = currentExecutable,
                 Arguments = "--handoff-test-worker",
