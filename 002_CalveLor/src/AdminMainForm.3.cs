@@ -51,7 +51,7 @@ namespace CalveLor {
         private static RecentDirectTarget ToRecentTarget(ManagedDevice device) { return new RecentDirectTarget { Id = device.Id, Name = device.Name, Role = device.Role, Online = device.Online, DirectEnabled = device.DirectEnabled, Version = device.Version }; }
         private void OnParticipantsChanged(object sender, EventArgs e) { UpdateConnectionList(_localParticipants); }
         private void OnLoginUserKeyDown(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Return) _password.Focus(); }
-        private void OnPasswordKeyDown(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Return) LoginClicked(sender, e); }
+        private void OnPasswordKeyDown(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Return) Login_Click(sender, e); }
         private void OnRevealMouseDown(object sender, MouseEventArgs e) { if (e.Button == MouseButtons.Left) SetLoginPasswordRevealed(true); }
         private void OnRevealMouseUp(object sender, MouseEventArgs e) { SetLoginPasswordRevealed(false); }
         private void OnRevealMouseLeave(object sender, EventArgs e) { SetLoginPasswordRevealed(false); }
@@ -71,7 +71,7 @@ namespace CalveLor {
         /// </summary>
         private void OnRevealKeyUp(object sender, KeyEventArgs e) { SetLoginPasswordRevealed(false); if (e.KeyCode == Keys.Space) e.SuppressKeyPress = true; }
         private void OnLoginDeactivated(object sender, EventArgs e) { SetLoginPasswordRevealed(false); }
-        private async void OnPermissionSettingsClick(object sender, EventArgs e) { await OpenPermissionSettingsAsync().ConfigureAwait(true); }
+        private async void OnPermissionSettingsClick(object sender, EventArgs e) { await ManageOwnAccountDevicesAsync().ConfigureAwait(true); }
         private void OnLogoutClick(object sender, EventArgs e) { Logout(); }
         /// <summary>
         /// The list is filtered only after sign-in, while _adminSession is set. The clear button
@@ -87,7 +87,7 @@ namespace CalveLor {
         private void OnDeviceSearchKeyDown(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Escape) { _deviceSearch.Clear(); e.SuppressKeyPress = true; e.Handled = true; return; } if (e.KeyCode != Keys.Return) return; ListViewItem match = null; int matches = 0; foreach (ListViewItem item in _devices.Items) { ManagedDevice device = item.Tag as ManagedDevice; if (device == null || IsThisComputer(device)) continue; match = item; matches++; if (matches > 1) break; } if (matches == 1 && match != null) { _devices.SelectedItems.Clear(); match.Selected = true; match.Focused = true; match.EnsureVisible(); ConnectSelected(); } e.SuppressKeyPress = true; e.Handled = true; }
         private void OnClearSearchClick(object sender, EventArgs e) { _deviceSearch.Clear(); _deviceSearch.Focus(); }
         private async void OnRefreshTimerTick(object sender, EventArgs e) { await RefreshDevicesAsync(false).ConfigureAwait(true); }
-        private async void OnManagerDirectClick(object sender, EventArgs e) { await ConnectManagerDirectAsync().ConfigureAwait(true); }
+        private async void OnManagerDirectClick(object sender, EventArgs e) { await DirectConnectAsync().ConfigureAwait(true); }
         private void OnConnectClick(object sender, EventArgs e) { ConnectSelected(); }
         private void OnDevicesResize(object sender, EventArgs e) { LayoutDeviceColumns(); }
         private static void OnDevicesDrawItem(object sender, DrawListViewItemEventArgs e) { }

@@ -32,7 +32,7 @@ namespace CalveLor
         /// again. The automatic flag only decides whether message boxes appear; status labels and
         /// logging happen either way.
         /// </summary>
-        private async Task<bool> EnsureRegisteredAsync(bool automatic)
+        private async Task<bool> RegisterNewLocalDeviceAsync(bool automatic)
         {
             if (_localConfig != null) return true;
             string name = _deviceName.Text.Trim();
@@ -79,7 +79,7 @@ namespace CalveLor
         /// Acts only when exactly one row is selected and its device is another PC that is enabled
         /// and online; otherwise it returns silently without touching the status text.
         /// </summary>
-        private async Task UpdateSelectedDeviceAsync()
+        private async Task RequestSelectedDeviceUpdateAsync()
         {
             if (_adminSession == null || _devices.SelectedItems.Count != 1) return;
             var selected = _devices.SelectedItems[0].Tag as ManagedDevice;
@@ -185,7 +185,7 @@ namespace CalveLor
         /// quiet hides only the general error box; an authorization failure always clears the
         /// session and shows the login view.
         /// </summary>
-        private async Task RefreshAdminDevicesAsync(bool quiet)
+        private async Task RefreshDevicesAsync(bool quiet)
         {
             if (_adminSession == null || _refreshing) return;
             // The selected ID is read before the await because the list may change while the

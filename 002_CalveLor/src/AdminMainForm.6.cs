@@ -135,14 +135,12 @@ namespace CalveLor {
             // A sub-admin needs only a session. Other accounts also need a local config and the
             // manager or owner role.
             if (_adminSession == null || (!isSubAdmin && (_localConfig == null || (_localRole != "manager" && _localRole != "owner")))) return;
-            // Candidates are visible, enabled devices, online ones first, then sorted by name (or
-            // ID when the name is blank) case-insensitively. For example, an offline "Alpha" sorts
-            // after an online "Zulu".
+            // Candidates are the visible, enabled manager and owner PCs other than this one, owners
+            // first, then by name, with the role, direct-access and version the dialog shows.
             var candidates = _allDevices
-                .Where(device => IsDeviceVisibleForRole(device, _localRole, _adminSession.IsPrimaryAdmin) && device.Enabled)
-                .OrderBy(device => device.Online ? 0 : 1)
-                .ThenBy(device => string.IsNullOrWhiteSpace(device.Name) ? device.Id : device.Name, StringComparer.CurrentCultureIgnoreCase)
-                .Select(device => new RecentDirectTarget { Id = device.Id, Name = device.Name, Online = device.Online })
+                .Where(device => IsDeviceVisibleForRole(device, _localRole, _adminSession.IsPrimaryAdmin) && IsManagerTarget(device))
+                .OrderBy(ManagerRoleRank).ThenBy(DeviceName)
+                .Select(ToRecentTarget)
                 .ToList();
             using (var form = new DirectConnectForm(candidates, !isSubAdmin)) {
                 if (form.ShowDialog(this) != DialogResult.OK) return;

@@ -19,7 +19,7 @@ namespace CalveLor {
     /// Needs an admin session and exactly one selected row whose Tag is a ManagedDevice; otherwise
     /// it returns silently.
     /// </summary>
-    async void DirectRemoteMenu_Click(object sender, EventArgs e) {
+    async void ConnectSelected() {
       if(_adminSession == null||_devices.SelectedItems.Count!=1) return;
       var device=_devices.SelectedItems[0].Tag as ManagedDevice; if(device==null) return;
       // The row is deselected so the refused self-connection isn't retried.
