@@ -264,7 +264,7 @@ namespace CalveLor
         /// Every whitespace-separated word must occur, ignoring case, in the name or the ID; an empty
         /// query matches all. "cctv 4341" matches Melvaro_CCTV · 434134427.
         /// </summary>
-        static bool MatchesDeviceSearch(ManagedDevice device, string query)
+        internal static bool MatchesDeviceSearch(ManagedDevice device, string query)
         {
             if (device == null) return false;
             foreach (string word in (query ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
@@ -278,7 +278,7 @@ namespace CalveLor
         /// primary account sees others only from a manager or owner PC, since only those connect
         /// to managed PCs.
         /// </summary>
-        static bool IsDeviceVisibleForRole(ManagedDevice device, string localRole, bool isPrimaryAdmin)
+        internal static bool IsDeviceVisibleForRole(ManagedDevice device, string localRole, bool isPrimaryAdmin)
         {
             return device != null && !device.Hidden && (!isPrimaryAdmin || localRole == "manager" || localRole == "owner");
         }
