@@ -27,7 +27,7 @@ namespace CalveLor
             ClientSize = new Size(620, 430);
             Controls.Add(new Label { Text = "이 계정으로 로그인한 컴퓨터만 추가할 수 있습니다.\n계정 이름과 선택 내용은 다른 사용자 화면에 표시되지 않습니다.", Location = new Point(26, 20), Size = new Size(568, 48), ForeColor = UiTheme.Muted });
             Controls.Add(new Label { Text = "내 계정 컴퓨터 (현재 PC 추가 가능)", AutoSize = true, Location = new Point(26, 82), ForeColor = UiTheme.Muted });
-            _devices = new CheckedListBox { Location = new Point(26, 106), Size = new Size(568, 230), CheckOnClick = true, IntegralHeight = false, BorderStyle = BorderStyle.FixedSingle };
+            _devices = new CheckedListBox { Location = new Point(26, 106), Size = new Size(568, 230), CheckOnClick = true, FormattingEnabled = true, IntegralHeight = false, BorderStyle = BorderStyle.FixedSingle };
             // A null id list counts as empty. Ids match ordinally, so "Abc" and "abc" are
             // different devices.
             var selected = new HashSet<string>(selectedDeviceIds ?? Enumerable.Empty<string>(), StringComparer.Ordinal);

@@ -144,7 +144,7 @@ namespace CalveLor
                     _deviceId.Text = _localConfig.DeviceId;
                     _deviceName.Text = _localConfig.DeviceName;
                     _register.Text = "이름 저장";
-                    _agentStatus.Text = "● 서버 연결 중...";
+                    _agentStatus.Text = "● 원격 접속 대기 중";
                     _agentStatus.ForeColor = UiTheme.Success;
                     StartAgent();
                 }
