@@ -22,10 +22,10 @@ namespace CalveLor.Tests
             while (!File.Exists(Path.Combine(root, "stubs", "CalveLorServer", "start.sh"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start(); Port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-            Directory.CreateDirectory(_folder);
+            Directory.CreateDirectory(UpdateFolder);
             var ready = new ManualResetEventSlim();
             _process = new Process { StartInfo = new ProcessStartInfo("/bin/sh",
-                "stubs/CalveLorServer/start.sh \"" + Path.Combine(_folder, "state.json") + "\" " + AdminPassword + " " + Port) {
+                "stubs/CalveLorServer/start.sh \"" + Path.Combine(_folder, "state.json") + "\" " + AdminPassword + " " + Port + " \"" + UpdateFolder + "\"") {
                 WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true } };
             _process.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.Contains("listening")) ready.Set(); };
             _process.ErrorDataReceived += (s, e) => { if (e.Data != null) Console.Error.WriteLine("CalveLorServer: " + e.Data); };
@@ -36,6 +36,9 @@ namespace CalveLor.Tests
         }
 
         public int Port { get; }
+
+        /// <summary>The stand-in serves /update/&lt;file&gt; from here.</summary>
+        public string UpdateFolder { get { return Path.Combine(_folder, "update"); } }
 
         public void Dispose()
         {
