@@ -76,11 +76,14 @@ namespace CalveLor.Tests
         [Fact]
         public void RedeemingAStandInPackageSavesTheDeviceConfig()
         {
+            // An account of its own, so the stand-in's admin keeps its first device for the other tests.
+            string user = "redeem" + Guid.NewGuid().ToString("N").Substring(0, 8), password = "redeem-password";
             AdminSession admin;
             EnrollmentPackage package;
             using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60)))
             {
-                admin = AdminApi.LoginAsync("admin", CentralServerFixture.AdminPassword, timeout.Token).GetAwaiter().GetResult();
+                AdminApi.CreateIndependentAccountAsync(user, password, null, timeout.Token).GetAwaiter().GetResult();
+                admin = AdminApi.LoginAsync(user, password, timeout.Token).GetAwaiter().GetResult();
                 package = AdminApi.CreateProvisioningAsync(admin, "교육실 PC-07", Environment.MachineName, "", timeout.Token).GetAwaiter().GetResult();
             }
             string folder = Path.Combine(Path.GetTempPath(), "calvelor-redeem-" + Guid.NewGuid().ToString("N"));
@@ -101,7 +104,7 @@ namespace CalveLor.Tests
                 using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60)))
                 {
                     var device = AdminApi.ListAsync(admin, null, timeout.Token).GetAwaiter().GetResult().Single(d => d.Id == config.DeviceId);
-                    Assert.Equal(config.AccessKey, OrgCrypto.Decrypt(device.EncryptedAccessKey, CentralServerFixture.AdminPassword));
+                    Assert.Equal(config.AccessKey, OrgCrypto.Decrypt(device.EncryptedAccessKey, password));
                 }
                 // A ticket is used once; a file of another format is refused before any connection.
                 Assert.Equal(5, ProvisioningTool.RedeemPackage(file));

@@ -23,8 +23,11 @@ namespace CalveLor {
 
         /// <summary>--create-provisioning &lt;out-file&gt; &lt;device-name&gt; &lt;expected-machine&gt; &lt;expected-ip&gt;</summary>
         public static int CreatePackage(string outputFile, string deviceName, string expectedMachineName, string expectedIp) {
-            if (string.IsNullOrWhiteSpace(outputFile) || string.IsNullOrWhiteSpace(deviceName)) return 2;
             Application.EnableVisualStyles();
+            if (string.IsNullOrWhiteSpace(outputFile) || string.IsNullOrWhiteSpace(deviceName)) {
+                MessageBox.Show("등록 파일 경로와 장치 이름을 입력하세요.", Title, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return 2;
+            }
             AdminSession session;
             try { session = SignIn(); } catch (Exception ex) { return Fail("로그인하지 못했습니다.", ex); }
             if (session == null) return 4;
