@@ -138,6 +138,11 @@ namespace CalveLor
                 _token = token;
                 _channel = channel;
                 _files = files;
+                // The controller publishes its clipboard at start, so this side only reports
+                // later changes.
+                _clipboard = new ClipboardSyncAgent();
+                _clipboard.TextChanged += LocalClipboardChanged;
+                _clipboard.FilesChanged += LocalClipboardFilesChanged;
                 DisplayInfo[] screens = DisplayInfo.GetOrderedScreens();
                 _screens = screens;
                 _shown = screens[0];
@@ -157,11 +162,6 @@ namespace CalveLor
                 _isReady = true;
                 _pool.Ready(this);
                 RaiseConnection(true);
-                // The controller publishes its clipboard at start, so this side only reports
-                // later changes.
-                _clipboard = new ClipboardSyncAgent();
-                _clipboard.TextChanged += LocalClipboardChanged;
-                _clipboard.FilesChanged += LocalClipboardFilesChanged;
                 Volatile.Write(ref _fullFrame, 1);
                 NetUtil.Ignore(Task.Run(() => CaptureLoopAsync(channel, token)));
                 await ReceiveLoopAsync(channel, files, token).ConfigureAwait(false);
