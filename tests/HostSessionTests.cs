@@ -53,8 +53,8 @@ namespace CalveLor.Tests
                     Assert.True(c.CanControl);
                     Assert.Equal(System.Windows.Forms.Screen.AllScreens.Length, c.Monitors.Length);
                     Assert.Equal(new Size(c.Monitors[0].Width, c.Monitors[0].Height), new Size(c.RemoteWidth, c.RemoteHeight));
-                    Assert.True(frame.Task.Wait(15000), "no frame");
-                    using (Image image = Image.FromStream(new MemoryStream(frame.Task.Result)))
+                    Assert.Same(frame.Task, await Task.WhenAny(frame.Task, Task.Delay(15000)));
+                    using (Image image = Image.FromStream(new MemoryStream(await frame.Task)))
                         Assert.Equal(new Size(c.RemoteWidth, c.RemoteHeight), image.Size);
 
                     string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "calvelor-host-" + Guid.NewGuid().ToString("N"))).FullName;
@@ -64,8 +64,9 @@ namespace CalveLor.Tests
                     Assert.Contains(listing.Entries, e => e.Name == "보고서.txt" && !e.IsDirectory && e.Size == 6);
 
                     await c.SendMouseMoveAsync(10, 20);
+                    // The user32 stand-in writes each injected input to CALVELOR_INPUT_LOG.
                     for (int i = 0; i < 100 && new FileInfo(log).Length == 0; i++) await Task.Delay(100);
-                    Assert.NotEqual(0, new FileInfo(log).Length);
+                    Assert.StartsWith("mouse ", File.ReadAllText(log));
 
                     // A wrong device key ends the pairing; the slot registers again, so three controllers still fit.
                     await Assert.ThrowsAnyAsync<Exception>(() => ConnectAsync(admins[1], target, "WRONG-KEY"));
@@ -75,7 +76,11 @@ namespace CalveLor.Tests
                         ControllerSession.ConnectAsync("203.0.113.10", 47831, admins[3].Token, target.DeviceId, target.AccessKey, None));
                     Assert.Contains("3명", full.Message);
                 }
-                finally { foreach (ControllerSession c in controllers) c.Dispose(); }
+                finally
+                {
+                    foreach (ControllerSession c in controllers) c.Dispose();
+                    Environment.SetEnvironmentVariable("CALVELOR_INPUT_LOG", null);
+                }
 
                 // UPDATE_NOW reaches an idle slot once the sessions have ended.
                 string sent = null;
