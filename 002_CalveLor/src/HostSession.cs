@@ -92,7 +92,7 @@ namespace CalveLor
         }
 
         /// <summary>
-        /// Returns true after a session ran on the connection, false when it closed unpaired.
+        /// Returns true after a session ran on the connection; a refused or lost registration throws.
         /// </summary>
         private async Task<bool> RegisterAsync()
         {
