@@ -83,6 +83,9 @@ namespace CalveLor.Tests
             string previousData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             var previousContext = SynchronizationContext.Current;
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            // Mono's context posts to one control, made on whichever thread first touched the type (a clipboard
+            // agent's thread when a session test ran first), so it is made again on this thread.
+            typeof(WindowsFormsSynchronizationContext).TypeInitializer?.Invoke(null, null);
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             string user = "w" + Guid.NewGuid().ToString("N").Substring(0, 10), password = "window-password";
             try
