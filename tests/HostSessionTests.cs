@@ -62,6 +62,7 @@ namespace CalveLor.Tests
                     RemoteDirectoryResult listing = await c.ListRemoteDirectoryAsync(folder);
                     Assert.True(string.IsNullOrEmpty(listing.Error), listing.Error);
                     Assert.Contains(listing.Entries, e => e.Name == "보고서.txt" && !e.IsDirectory && e.Size == 6);
+                    Directory.Delete(folder, true);
 
                     await c.SendMouseMoveAsync(10, 20);
                     // The user32 stand-in writes each injected input to CALVELOR_INPUT_LOG.
@@ -80,6 +81,7 @@ namespace CalveLor.Tests
                 {
                     foreach (ControllerSession c in controllers) c.Dispose();
                     Environment.SetEnvironmentVariable("CALVELOR_INPUT_LOG", null);
+                    File.Delete(log);
                 }
 
                 // UPDATE_NOW reaches an idle slot once the sessions have ended.
