@@ -32,8 +32,7 @@ namespace CalveLor.Tests
         static int RunAgent(string arguments)
         {
             string exe = typeof(AdminMainForm).Assembly.Location;
-            bool mono = Type.GetType("Mono.Runtime") != null;
-            using (var process = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + arguments) { UseShellExecute = false }))
+            using (var process = Process.Start(TestProcess.For(exe, arguments)))
             {
                 Assert.True(process.WaitForExit(120000));
                 return process.ExitCode;

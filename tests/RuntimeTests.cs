@@ -22,8 +22,7 @@ namespace CalveLor.Tests
 
         static Process StartAgent(string arguments)
         {
-            bool mono = Type.GetType("Mono.Runtime") != null;
-            return Process.Start(new ProcessStartInfo(mono ? "mono" : Agent, (mono ? "\"" + Agent + "\" " : "") + arguments) { UseShellExecute = false });
+            return Process.Start(TestProcess.For(Agent, arguments));
         }
 
         [Fact]

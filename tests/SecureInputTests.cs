@@ -19,7 +19,7 @@ namespace CalveLor.Tests
                 NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
             {
                 Task client = Task.Run(send);
-                server.WaitForConnection();
+                Assert.True(server.WaitForConnectionAsync().Wait(10000));
                 var writer = new BinaryWriter(server);
                 SecureInputRequest request = SecureInputRequest.Read(new BinaryReader(server));
                 writer.Write(ok); writer.Write(ok ? 0 : 1314); writer.Write(ok ? "" : "거부");
@@ -52,8 +52,7 @@ namespace CalveLor.Tests
             using (var resource = typeof(SecureInputClient).Assembly.GetManifestResourceStream("CalveLor." + name))
             using (var file = File.Create(exe))
                 resource.CopyTo(file);
-            bool mono = Type.GetType("Mono.Runtime") != null;
-            var start = new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + arguments) { UseShellExecute = false };
+            var start = TestProcess.For(exe, arguments);
             start.EnvironmentVariables["CALVELOR_INPUT_LOG"] = inputLog;
             return Process.Start(start);
         }

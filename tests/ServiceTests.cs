@@ -13,9 +13,7 @@ namespace CalveLor.Tests
         public void ServiceSelfTestExitsZero()
         {
             string exe = typeof(MaintenanceBroker).Assembly.Location;
-            bool mono = Type.GetType("Mono.Runtime") != null;
-            using (var process = Process.Start(new ProcessStartInfo(mono ? "mono" : exe,
-                (mono ? "\"" + exe + "\" " : "") + "--self-test") { UseShellExecute = false }))
+            using (var process = Process.Start(TestProcess.For(exe, "--self-test")))
             {
                 Assert.True(process.WaitForExit(60000));
                 Assert.Equal(0, process.ExitCode);

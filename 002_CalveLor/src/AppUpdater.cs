@@ -19,15 +19,13 @@ namespace CalveLor {
     internal static class AppUpdater {
         private const string ManifestUrl = "https://203.0.113.10:47831/update/manifest.json";
 
-        /// <summary>The manifest URL with its host and port taken from CALVELOR_SERVER when set.</summary>
-        private static Uri ManifestUri {
-            get {
-                var builder = new UriBuilder(ManifestUrl);
-                string host = builder.Host; int port = builder.Port;
-                NetUtil.ApplyServerSetting(ref host, ref port);
-                builder.Host = host; builder.Port = port;
-                return builder.Uri;
-            }
+        /// <summary>The address with its host and port taken from CALVELOR_SERVER when set.</summary>
+        private static Uri Redirect(Uri uri) {
+            var builder = new UriBuilder(uri);
+            string host = builder.Host; int port = builder.Port;
+            NetUtil.ApplyServerSetting(ref host, ref port);
+            builder.Host = host; builder.Port = port;
+            return builder.Uri;
         }
 
         /// <summary>The asking path: a newer manifest, or null when currentVersion is the latest.</summary>
@@ -64,7 +62,7 @@ namespace CalveLor {
 
         private static async Task<UpdateManifest> FetchManifestAsync(CancellationToken token) {
             using (var buffer = new MemoryStream()) {
-                await DownloadAsync(ManifestUri, buffer, token).ConfigureAwait(false);
+                await DownloadAsync(Redirect(new Uri(ManifestUrl)), buffer, token).ConfigureAwait(false);
                 var manifest = new JavaScriptSerializer().Deserialize<UpdateManifest>(Encoding.UTF8.GetString(buffer.ToArray()));
                 if (manifest == null || VersionUtil.Parse(manifest.Version) == new Version(0, 0, 0, 0) ||
                     string.IsNullOrWhiteSpace(manifest.Url) || (manifest.Sha256 ?? "").Trim().Length != 64)
@@ -85,7 +83,7 @@ namespace CalveLor {
             string partial = path + ".partial";
             try {
                 using (var file = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None))
-                    await DownloadAsync(new Uri(ManifestUri, manifest.Url), file, token).ConfigureAwait(false);
+                    await DownloadAsync(Redirect(new Uri(new Uri(ManifestUrl), manifest.Url)), file, token).ConfigureAwait(false);
                 if (!string.Equals(ComputeSha256(partial), manifest.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("내려받은 업데이트의 SHA-256이 업데이트 정보와 다릅니다.");
                 VerifyRelease(partial, version);
@@ -142,7 +140,6 @@ namespace CalveLor {
             string partial = staged + ".partial";
             try {
                 File.Copy(source, partial, true);
-                VerifyRelease(partial, selectedVersion);
                 if (File.Exists(staged)) File.Delete(staged);
                 File.Move(partial, staged);
                 return staged;

@@ -20,9 +20,8 @@ namespace CalveLor
 
     internal sealed class PermissionSession
     {
-        public PermissionSession(string token, string actorDeviceId, string role) { Token = token; ActorDeviceId = actorDeviceId; Role = role; }
+        public PermissionSession(string token, string actorDeviceId, string role) { Token = token; Role = role; }
         public string Token { get; }
-        public string ActorDeviceId { get; }
         public string Role { get; }
         /// <summary>Ignores case: one AdminApi path keeps the server's case and the other lowercases it.</summary>
         public bool IsOwner => string.Equals(Role, "owner", StringComparison.OrdinalIgnoreCase);

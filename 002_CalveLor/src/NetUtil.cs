@@ -44,7 +44,7 @@ namespace CalveLor
                     return new TlsConnection(client, ssl);
                 }
             }
-            catch (ObjectDisposedException) when (token.IsCancellationRequested)
+            catch (Exception) when (token.IsCancellationRequested)
             {
                 client.Close();
                 throw new OperationCanceledException(token);

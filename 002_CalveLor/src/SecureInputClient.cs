@@ -34,12 +34,7 @@ namespace CalveLor
 
         private static void Send(byte command, Action<BinaryWriter> writePayload)
         {
-            byte[] payload;
-            using (var buffer = new MemoryStream())
-            {
-                using (var payloadWriter = new BinaryWriter(buffer)) writePayload(payloadWriter);
-                payload = buffer.ToArray();
-            }
+            byte[] payload = BinaryUtil.Build(writePayload);
             using (var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.WriteThrough))
             {
                 pipe.Connect(2000);

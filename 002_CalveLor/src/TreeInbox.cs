@@ -40,7 +40,7 @@ namespace CalveLor
         /// <summary>
         /// Creates the listed folders (empty ones too), then moves every top-level item into the
         /// destination. All name conflicts are settled before the first move: Fail and ReviewNew
-        /// refuse with IOException, KeepBoth numbers the new item ("a (2).txt", "folder (2)")
+        /// refuse with IOException, KeepBoth numbers the new item ("a (1).txt", "folder (1)")
         /// past names taken on disk or by other incoming items, Overwrite and Replace replace the
         /// existing file or folder.
         /// </summary>
