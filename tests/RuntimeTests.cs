@@ -60,14 +60,18 @@ namespace CalveLor.Tests
         public void ASecondLaunchGetsTheRunningHandlersAnswer()
         {
             string seenPath = null, seenVersion = null;
-            using (new SingleInstanceCoordinator((path, version) => { seenPath = path; seenVersion = version; return "CANCELLED"; }))
+            // One coordinator for both answers: under Mono a disposed pipe server may still take the next client.
+            using (new SingleInstanceCoordinator((path, version) =>
+            {
+                if (seenPath != null) throw new InvalidOperationException("거부");
+                seenPath = path; seenVersion = version; return "CANCELLED";
+            }))
             {
                 Assert.Equal("CANCELLED", SingleInstanceCoordinator.RequestInstall("CalveLor 0.9.90.exe", "0.9.90"));
                 Assert.Equal(Path.GetFullPath("CalveLor 0.9.90.exe"), seenPath);
                 Assert.Equal("0.9.90", seenVersion);
-            }
-            using (new SingleInstanceCoordinator((path, version) => { throw new InvalidOperationException("거부"); }))
                 Assert.Equal("ERROR|거부", SingleInstanceCoordinator.RequestInstall(Agent, "0.9.89"));
+            }
             // No instance listening: an error reply, never null.
             Assert.StartsWith("ERROR|", SingleInstanceCoordinator.RequestInstall(Agent, "0.9.89"));
         }

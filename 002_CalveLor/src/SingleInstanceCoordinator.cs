@@ -56,17 +56,24 @@ namespace CalveLor {
             }
         }
 
-        /// <summary>One request per connection, one connection at a time, until Dispose.</summary>
+        /// <summary>
+        /// One request per connection, one at a time, until Dispose. The next pipe instance is
+        /// opened as soon as a client connects, so a launch that comes while a request is being
+        /// answered waits for its turn instead of finding no listener.
+        /// </summary>
         private async Task ListenAsync() {
+            NamedPipeServerStream next = null;
             while (!_disposed) {
-                NamedPipeServerStream server;
+                NamedPipeServerStream server = next;
+                next = null;
                 try {
-                    server = new NamedPipeServerStream(PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                    if (server == null) server = new NamedPipeServerStream(PipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 } catch (Exception ex) { AppLog.Error("단일 실행 요청 대기 실패", ex); return; }
                 _server = server;
                 if (_disposed) { server.Dispose(); return; }
                 try {
                     await server.WaitForConnectionAsync().ConfigureAwait(false);
+                    next = new NamedPipeServerStream(PipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                     using (var reader = new BinaryReader(server, Encoding.UTF8, true))
                     using (var writer = new BinaryWriter(server, Encoding.UTF8, true)) {
                         string path = reader.ReadString();
@@ -83,6 +90,7 @@ namespace CalveLor {
                     if (!_disposed) AppLog.Error("단일 실행 요청 처리 실패", ex);
                 } finally { server.Dispose(); }
             }
+            if (next != null) next.Dispose();
         }
 
         /// <summary>Disposing the waiting pipe ends the wait, and with it the listener.</summary>
