@@ -33,13 +33,8 @@ namespace CalveLorService
 
         protected override void Handle(NamedPipeServerStream pipe, BinaryReader reader, BinaryWriter writer)
         {
-            SecureInputRequest request;
-            try { request = SecureInputRequest.Read(reader); }
-            catch (InvalidDataException ex)
-            {
-                Reply(writer, false, 13, ex.Message);
-                return;
-            }
+            SecureInputRequest request = ReadInput(reader, writer);
+            if (request == null) return;
             try
             {
                 InputSender.Send(request);

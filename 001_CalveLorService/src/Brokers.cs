@@ -146,6 +146,17 @@ namespace CalveLorService
             writer.Write(message ?? "");
             writer.Flush();
         }
+
+        /// <summary>Reads one secure-input request; a malformed one is answered with code 13 and gives null.</summary>
+        protected static SecureInputRequest ReadInput(BinaryReader reader, BinaryWriter writer)
+        {
+            try { return SecureInputRequest.Read(reader); }
+            catch (InvalidDataException ex)
+            {
+                Reply(writer, false, 13, ex.Message);
+                return null;
+            }
+        }
     }
 
     /// <summary>
@@ -318,13 +329,8 @@ namespace CalveLorService
 
         protected override void Handle(NamedPipeServerStream pipe, BinaryReader reader, BinaryWriter writer)
         {
-            SecureInputRequest request;
-            try { request = SecureInputRequest.Read(reader); }
-            catch (InvalidDataException ex)
-            {
-                Reply(writer, false, 13, ex.Message);
-                return;
-            }
+            SecureInputRequest request = ReadInput(reader, writer);
+            if (request == null) return;
             try
             {
                 TrustedClientVerifier.VerifyCaller(pipe, ServiceDirectory);
