@@ -26,10 +26,11 @@ namespace CalveLor.Tests
         }
 
         [Fact]
-        public void SelfTestStopsAtTheAbsentSignedPayloads()
+        public void SelfTestStopsAtTheWindowsPathRuleUnderMono()
         {
-            // Every check before the payloads passes (its handoff worker included); the build has no signed
-            // payloads, so the self-test ends there with 2. With them, the publisher pin would end it with 3.
+            // Under Mono every check passes (the handoff worker's included) up to LegacyInstallCleanup's Windows-path
+            // rule, which ends the self-test with 2, as Linux does not split paths on '\'. On Windows it would end
+            // with 2 at the absent signed payloads; with them, the publisher pin would end it with 3.
             using (var process = StartAgent("--self-test"))
             {
                 Assert.True(process.WaitForExit(120000));

@@ -503,7 +503,7 @@ sealed partial class AdminMainForm : Form
                     return;
                 }
             }
-            if(userInitiated)
+            else if(userInitiated)
                 MessageBox.Show(this,ProtocolInfo.AppName + " " + ProtocolInfo.AppVersion + "이 최신 버전입니다.",
                     "CalveLor 업데이트",MessageBoxButtons.OK,MessageBoxIcon.Information);
         }
