@@ -8,7 +8,10 @@ cd "$(dirname "$0")"
 for source in *.c; do
     [ -e "$source" ] || continue
     library="lib${source%.c}.so"
+    libraries=
+    # user32's foreground window and clipboard notices come from the X server.
+    [ "$source" = user32.c ] && libraries="-lX11 -lXfixes -lpthread"
     if [ ! -e "$library" ] || [ "$source" -nt "$library" ]; then
-        gcc -shared -fPIC -O2 -Wall -o "$library" "$source"
+        gcc -shared -fPIC -O2 -Wall -o "$library" "$source" $libraries
     fi
 done
