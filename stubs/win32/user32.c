@@ -154,20 +154,19 @@ static void *watch_clipboard(void *argument)
 {
     listener *self = argument;
     Display *display = self->display;
-    XEvent event;
-    XClientMessageEvent post = { 0 };
-    post.type = ClientMessage;
-    post.window = (Window)(uintptr_t)self->window;
-    post.message_type = XInternAtom(display, "_SWF_PostMessageAtom", False);
-    post.format = 32;
-    post.data.l[0] = (long)(uintptr_t)self->window;
-    post.data.l[1] = 0x031D; /* WM_CLIPBOARDUPDATE */
+    XEvent event, post = { 0 };
+    post.xclient.type = ClientMessage;
+    post.xclient.window = (Window)(uintptr_t)self->window;
+    post.xclient.message_type = XInternAtom(display, "_SWF_PostMessageAtom", False);
+    post.xclient.format = 32;
+    post.xclient.data.l[0] = (long)(uintptr_t)self->window;
+    post.xclient.data.l[1] = 0x031D; /* WM_CLIPBOARDUPDATE */
     for (;;) {
         struct pollfd wait[2] = { { ConnectionNumber(display), POLLIN, 0 }, { self->wake[0], POLLIN, 0 } };
         while (XPending(display)) {
             XNextEvent(display, &event);
             if (event.type == self->event_base + XFixesSelectionNotify) {
-                XSendEvent(display, post.window, False, NoEventMask, (XEvent *)&post);
+                XSendEvent(display, post.xclient.window, False, NoEventMask, &post);
                 XFlush(display);
             }
         }
