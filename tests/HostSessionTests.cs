@@ -72,6 +72,13 @@ namespace CalveLor.Tests
                     // A wrong device key ends the pairing; the slot registers again, so three controllers still fit.
                     await Assert.ThrowsAnyAsync<Exception>(() => ConnectAsync(admins[1], target, "WRONG-KEY"));
                     controllers.Add(await ConnectAsync(admins[1], target, target.AccessKey));
+                    // The file picker's answer goes back to the controller that asked for it, not to the first one.
+                    pool.FilePickerRequested += requester => NetUtil.Ignore(requester.SendFilePickerStatusAsync("picker-answer"));
+                    var answered = new TaskCompletionSource<int>();
+                    for (int i = 0; i < 2; i++) { int index = i; controllers[i].StatusChanged += text => { if (text == "picker-answer") answered.TrySetResult(index); }; }
+                    await controllers[1].RequestRemoteFileAsync();
+                    Assert.Same(answered.Task, await Task.WhenAny(answered.Task, Task.Delay(10000)));
+                    Assert.Equal(1, await answered.Task);
                     controllers.Add(await ConnectAsync(admins[2], target, target.AccessKey));
                     IOException full = await Assert.ThrowsAsync<IOException>(() =>
                         ControllerSession.ConnectAsync("203.0.113.10", 47831, admins[3].Token, target.DeviceId, target.AccessKey, None));

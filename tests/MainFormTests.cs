@@ -50,6 +50,19 @@ namespace CalveLor.Tests
         }
 
         [Fact]
+        public void CompactLayoutKeepsTheStatusLeftOfTheLogoutButton()
+        {
+            using (var form = new AdminMainForm(false, true, false))
+            {
+                form.ClientSize = new System.Drawing.Size(800, 700);
+                Call(form, "ApplyResponsiveLayout");
+                var logout = Field<Button>(form, "_logout");
+                Assert.True(logout.Left > 472, "not the compact layout's wide case");
+                Assert.True(Field<Label>(form, "_adminStatus").Right <= logout.Left);
+            }
+        }
+
+        [Fact]
         public void SearchNeedsEveryWordAndRolesDecideWhichPcsShow()
         {
             var cctv = new ManagedDevice { Name = "Melvaro_CCTV", Id = "434134427", Enabled = true, Online = true };

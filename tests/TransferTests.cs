@@ -25,6 +25,30 @@ namespace CalveLor.Tests
         public void TransferSelfTestPasses() { Assert.Equal(0, TransferSelfTest.Run()); }
 
         [Fact]
+        public async System.Threading.Tasks.Task APullLandsInItsFolderWhileThisSideAlsoAcceptsRequests()
+        {
+            string file = Put(Path.Combine("remote", "a.txt"), "pulled");
+            string local = Directory.CreateDirectory(Path.Combine(_root, "local")).FullName;
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            using (var stop = new CancellationTokenSource())
+            using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port))
+            using (var served = listener.AcceptTcpClient())
+            using (var pullingChannel = new SecureChannel(client.GetStream(), "transfer-password", "123456789"))
+            using (var servingChannel = new SecureChannel(served.GetStream(), "transfer-password", "123456789"))
+            {
+                var pulling = new FileTransferManager(pullingChannel, stop.Token, text => { }) { AcceptControllerRequests = true };
+                var serving = new FileTransferManager(servingChannel, stop.Token, text => { }) { AcceptControllerRequests = true };
+                foreach (var pair in new[] { Tuple.Create(pullingChannel, pulling), Tuple.Create(servingChannel, serving) })
+                    NetUtil.Ignore(System.Threading.Tasks.Task.Run(async () => { while (true) await pair.Item2.HandleAsync(await pair.Item1.ReceiveAsync(stop.Token)); }));
+                await pulling.PullTreeAsync(new[] { file }, local, NameConflict.Fail);
+                stop.Cancel();
+            }
+            listener.Stop();
+            Assert.Equal("pulled", File.ReadAllText(Path.Combine(local, "a.txt")));
+        }
+
+        [Fact]
         public void KeepBothSkipsNamesTakenOnDiskOrByIncomingItems()
         {
             Put("x.txt", "old"); Put("x (1).txt", "old-1"); Directory.CreateDirectory(Path.Combine(_root, "d"));

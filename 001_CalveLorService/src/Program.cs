@@ -314,11 +314,12 @@ namespace CalveLorService
         /// </summary>
         private static bool HasInteractiveShell(int sessionId)
         {
+            bool found = false;
             foreach (Process process in Process.GetProcessesByName("explorer"))
             {
                 try
                 {
-                    if (process.SessionId == sessionId) return true;
+                    if (!found && process.SessionId == sessionId) found = true;
                 }
                 catch { }
                 finally
@@ -326,7 +327,7 @@ namespace CalveLorService
                     process.Dispose();
                 }
             }
-            return false;
+            return found;
         }
 
         private void RefreshInteractiveUserState()

@@ -93,7 +93,7 @@ sealed partial class AdminMainForm : Form
             // window it can extend past the right edge rather than overlap the title.
             _logout.Location=new Point(Math.Max(S(430),ClientSize.Width-S(126)),S(20));_logout.Size=new Size(S(110),S(38));
             _adminStatus.Location=new Point(Math.Max(S(260),_logout.Left-S(212)),S(27));
-            _adminStatus.Size=new Size(Math.Max(S(140),_logout.Left-S(260)),S(30));
+            _adminStatus.Size=new Size(Math.Max(S(140),_logout.Left-S(12)-_adminStatus.Left),S(30));
             _localPanel.Location=new Point(margin,S(78));_localPanel.Size=new Size(Math.Max(S(560),ClientSize.Width-margin*2),S(214));
             _localTitle.Location=new Point(S(16),S(12));
             _deviceNameCaption.Location=new Point(S(16),S(55));_deviceName.Location=new Point(S(95),S(48));

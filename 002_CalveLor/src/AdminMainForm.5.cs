@@ -148,17 +148,16 @@ namespace CalveLor
         /// Declared async void so an event can start it without awaiting; every await and step sits
         /// inside a try block, so no exception leaves the method.
         /// </summary>
-        private async void PollAdminFilePickerAsync()
+        private async void PollAdminFilePickerAsync(HostSession requester)
         {
-            // The session is captured into a local so the whole exchange uses one session even if
-            // _hostSession changes while the dialog is open.
-            var pool = _hostSession;
-            if (pool == null) return;
+            // The requesting viewer's session is used for the whole exchange, so the file and every
+            // status reach the viewer that asked even if _hostSession changes while the dialog is open.
+            if (_hostSession == null) return;
             // A second request while the dialog is open gets a status reply instead of a second
             // dialog.
             if (_remoteFilePickerOpen)
             {
-                try { await pool.SendFilePickerStatusAsync("대상 PC에 파일 선택 창이 이미 열려 있습니다."); } catch { }
+                try { await requester.SendFilePickerStatusAsync("대상 PC에 파일 선택 창이 이미 열려 있습니다."); } catch { }
                 return;
             }
             // The flag is set before the dialog opens and cleared in finally, so a failed send
@@ -171,15 +170,15 @@ namespace CalveLor
                 using (var picker = new OpenFileDialog())
                 {
                     picker.Title = "현재 PC에서 가져갈 파일 선택";
-                    if (picker.ShowDialog(this) == DialogResult.OK) await pool.SendFileAsync(picker.FileName);
-                    else await pool.SendFilePickerStatusAsync("파일 가져오기가 취소되었습니다.");
+                    if (picker.ShowDialog(this) == DialogResult.OK) await requester.SendFileAsync(picker.FileName);
+                    else await requester.SendFilePickerStatusAsync("파일 가져오기가 취소되었습니다.");
                 }
             }
             catch (Exception ex) { failure = "파일 가져오기 실패: " + ex.Message; }
             finally { _remoteFilePickerOpen = false; }
             // The failure text is sent only after the flag is cleared; errors from this last send
             // are swallowed.
-            if (failure != null) { try { await pool.SendFilePickerStatusAsync(failure); } catch { } }
+            if (failure != null) { try { await requester.SendFilePickerStatusAsync(failure); } catch { } }
         }
         /// <summary>
         /// quiet hides only the general error box; an authorization failure always clears the

@@ -375,7 +375,7 @@ namespace CalveLor
             var pool = new HostSessionPool("203.0.113.10", 47831, _localConfig.DeviceId, _localConfig.AccessKey, _localConfig.DeviceToken);
             pool.StatusChanged += status => Ui(() => _agentStatus.Text = "● " + status);
             pool.ParticipantsChanged += participants => Ui(() => { _localParticipants = participants; OnParticipantsChanged(this, EventArgs.Empty); });
-            pool.FilePickerRequested += () => Ui(PollAdminFilePickerAsync);
+            pool.FilePickerRequested += requester => Ui(() => PollAdminFilePickerAsync(requester));
             pool.UpdateRequested += () => Ui(() => NetUtil.Ignore(RunUpdateCheckAsync(false)));
             pool.RebootRequested += () => ThreadPool.QueueUserWorkItem(delegate
             {

@@ -204,9 +204,11 @@ namespace CalveLor
                         StringComparison.OrdinalIgnoreCase);
                     _ignoredRemoteFiles = null;
                     _hasIgnoredRemoteFiles = false;
-                    _lastObservedFiles = signature;
                     if (own)
+                    {
+                        _lastObservedFiles = signature;
                         return;
+                    }
                 }
                 if (string.Equals(signature, _lastObservedFiles, StringComparison.OrdinalIgnoreCase))
                     return;
@@ -236,9 +238,11 @@ namespace CalveLor
                 bool own = string.Equals(text, _ignoredRemoteText, StringComparison.Ordinal);
                 _ignoredRemoteText = null;
                 _hasIgnoredRemoteText = false;
-                _lastObserved = text;
                 if (own)
+                {
+                    _lastObserved = text;
                     return;
+                }
             }
             if (string.Equals(text, _lastObserved, StringComparison.Ordinal))
                 return;

@@ -453,8 +453,8 @@ namespace CalveLor {
                                 "최초 로그인 전 연결 · " + status);
                             // Before logon no user desktop is available, so file-picker requests
                             // get a status message instead.
-                            host.FilePickerRequested += () => NetUtil.Ignore(
-                                host.SendFilePickerStatusAsync(
+                            host.FilePickerRequested += requester => NetUtil.Ignore(
+                                requester.SendFilePickerStatusAsync(
                                     "Windows 로그인 " +
                                     "전에는 파일 선택을 사용할 수 없습니다."));
                             host.Start();

@@ -98,7 +98,8 @@ namespace CalveLor
                     (target.Name ?? "").IndexOf(needle, StringComparison.CurrentCultureIgnoreCase) >= 0;
             }).Take(20).ToList();
             _suggestions.SuspendLayout();
-            _suggestions.Controls.Clear();
+            // Disposing a row takes it out of the panel and frees its handles and its labels'.
+            while (_suggestions.Controls.Count > 0) _suggestions.Controls[0].Dispose();
             // The row width leaves room for a vertical scroll bar, so rows do not get a horizontal
             // scroll bar once the list overflows.
             int rowWidth = _suggestions.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 3;

@@ -737,14 +737,16 @@ namespace CalveLor
                         // is refused.
                         if (inboxes.Count >= 4 || inboxes.ContainsKey(id))
                             throw new IOException("이미 전송 중입니다.");
-                        // With requests accepted, the sender's destination and flag build a new
-                        // inbox without progress. Otherwise only an empty destination matching a
-                        // pending pull passes, and that pull's inbox moves from pulls to inboxes.
-                        if (AcceptControllerRequests)
+                        // An empty destination matching a pending pull moves that pull's inbox
+                        // from pulls to inboxes. Otherwise, with requests accepted, the sender's
+                        // destination and flag build a new inbox without progress; without, the
+                        // tree is refused.
+                        if (destination.Length != 0 || !pulls.TryRemove(id, out inbox))
+                        {
+                            if (!AcceptControllerRequests) throw new IOException("요청한 전송이 아닙니다.");
                             inbox = new TreeInbox(destination,
                                 overwriteExisting ? NameConflict.Overwrite : NameConflict.ReviewNew, null);
-                        else if (destination.Length != 0 || !pulls.TryRemove(id, out inbox))
-                            throw new IOException("요청한 전송이 아닙니다.");
+                        }
                         if (inbox.Activity != null) inbox.Activity.SetTotals(
                             totalFiles, declaredFolders, expectedBytes);
                         if (!inboxes.TryAdd(id, inbox))

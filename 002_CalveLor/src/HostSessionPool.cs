@@ -2,8 +2,9 @@
  * Builds three HostSession slots on one relay room and passes their events on. Sessions call back
  * Join, Ready and Leave, which keep a locked list of joined sessions. Ready and Leave rebuild the
  * participant list from joined sessions whose IsReady is set, send each viewer its own copy, and
- * raise a status summary. File sends go to the first ready session with CanControl. Start must be
- * called after construction, and Dispose disposes every slot once.
+ * raise a status summary. File sends go to the first ready session with CanControl; a file-picker
+ * request passes on the session that asked. Start must be called after construction, and Dispose
+ * disposes every slot once.
  */
 using System;
 using System.Collections.Generic;
@@ -28,7 +29,7 @@ namespace CalveLor {
         public event Action<string> StatusChanged;
         public event Action<bool, string> ConnectionChanged;
         public event Action<List<SessionParticipant>> ParticipantsChanged;
-        public event Action FilePickerRequested;
+        public event Action<HostSession> FilePickerRequested;
         public event Action<string> FileReceived;
         public event Action UpdateRequested;
         public event Action RebootRequested;
@@ -40,8 +41,9 @@ namespace CalveLor {
                 // Each closure captures its own session. On connect, the peer text gets a suffix
                 // chosen by CanControl at that moment. On disconnect, peer passes unchanged.
                 session.ConnectionChanged += (connected, peer) => { var h = ConnectionChanged; if (h != null) h(connected, connected ? (peer + (session.CanControl ? " · 제어 가능" : " · 보기 전용")) : peer); };
-                // Picker requests from sessions without CanControl are dropped.
-                session.FilePickerRequested += () => { if (!session.CanControl) return; var h = FilePickerRequested; if (h != null) h(); };
+                // Picker requests from sessions without CanControl are dropped; the others name the
+                // requesting session, which the picked file and any status go back to.
+                session.FilePickerRequested += () => { if (!session.CanControl) return; var h = FilePickerRequested; if (h != null) h(session); };
                 session.FileReceived += path => { var h = FileReceived; if (h != null) h(path); };
                 _slots.Add(session);
             }

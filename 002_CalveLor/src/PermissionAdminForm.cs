@@ -302,7 +302,10 @@ namespace CalveLor
             return "관리 대상 PC";
         }
 
-        private async Task LoadDevicesAsync()
+        /// <summary>
+        /// Returns false when the list could not be loaded; the status then shows the error.
+        /// </summary>
+        private async Task<bool> LoadDevicesAsync()
         {
             // 목록 요청에는 20초 상한 시간을 둔다.
             try
@@ -343,11 +346,13 @@ namespace CalveLor
                 }
                 _devices.EndUpdate();
                 _status.Text = string.Concat("총 ", _all.Count, "대 · 여러 장치를 선택해 역할을 한 번에 변경할 수 있습니다.");
+                return true;
             }
             catch (Exception e)
             {
                 _status.Text = "목록을 불러오지 못했습니다: " + e.Message;
                 _status.ForeColor = UiTheme.Danger;
+                return false;
             }
         }
 
@@ -460,8 +465,9 @@ namespace CalveLor
                     return;
                 }
                 // The reload clears the "before save" markers and refreshes the snapshot fields,
-                // so the next save compares against the server state just written.
-                await LoadDevicesAsync();
+                // so the next save compares against the server state just written. A failed
+                // reload keeps its error in the status.
+                if (!await LoadDevicesAsync()) return;
                 _status.Text = "저장 완료 · 변경된 장치 권한을 다시 확인했습니다.";
                 _status.ForeColor = UiTheme.Success;
             }

@@ -35,6 +35,12 @@ namespace CalveLor
         /// resolve handler to the same event.
         /// </summary>
         private static bool _registered;
+        /// <summary>
+        /// The copy served for each resource name. An assembly loaded from bytes is not found by
+        /// later binds, so the runtime asks again for it (for example from another byte-loaded
+        /// SharpDX assembly), and that request must get the same copy, or the types differ.
+        /// </summary>
+        private static readonly Dictionary<string, Assembly> Served = new Dictionary<string, Assembly>();
 
         public static void Register()
         {
@@ -74,6 +80,15 @@ namespace CalveLor
                     return null;
                 }
 
+                lock (Served)
+                {
+                    Assembly served;
+                    if (Served.TryGetValue(resourceName, out served))
+                    {
+                        return served;
+                    }
+                }
+
                 // ILMerge 내부 리소스에서는 읽기 스트림이 닫힌 뒤 Assembly.Load가
                 // "Unexpected end of stream"으로 실패하는 경우가 있으므로 바이트 배열로
                 // 완전히 복사한 뒤 로드합니다.
@@ -106,8 +121,23 @@ namespace CalveLor
 
                     // Assembly.Load(byte[]) loads from memory only after every byte is present,
                     // and the finally below disposes the stream on every path, including the null
-                    // returns.
-                    return offset == buffer.Length ? Assembly.Load(buffer) : null;
+                    // returns. When two requests raced, the copy stored first is the one served.
+                    if (offset != buffer.Length)
+                    {
+                        return null;
+                    }
+
+                    Assembly loaded = Assembly.Load(buffer);
+                    lock (Served)
+                    {
+                        Assembly served;
+                        if (!Served.TryGetValue(resourceName, out served))
+                        {
+                            Served[resourceName] = served = loaded;
+                        }
+
+                        return served;
+                    }
                 }
                 finally
                 {

@@ -119,6 +119,8 @@ internal static class ShellDrag {
                   serviceWindow!=IntPtr.Zero&&serviceWindow!=top&&
                   serviceWindow!=window&&!IsChild(serviceWindow,window)))
                 continue;
+              // A view and folder from an earlier match are released before being replaced.
+              Release(folder); Release(folderView); folder=null; folderView=null;
               folderView=candidate.Document;
               folder=folderView.Folder;
               matches++;
