@@ -33,6 +33,8 @@ namespace CalveLor.Tests
             _process.BeginOutputReadLine(); _process.BeginErrorReadLine();
             if (!ready.Wait(TimeSpan.FromSeconds(120))) throw new TimeoutException("CalveLorServer did not start");
             Environment.SetEnvironmentVariable("CALVELOR_SERVER", "127.0.0.1:" + Port);
+            // As the program's start does before any screen capture can load the graphics libraries.
+            EmbeddedAssemblyLoader.Register();
         }
 
         public int Port { get; }

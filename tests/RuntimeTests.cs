@@ -6,6 +6,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Web.Script.Serialization;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
@@ -37,6 +38,15 @@ namespace CalveLor.Tests
                 Assert.Equal(2, process.ExitCode);
             }
             Assert.False(SecureInputServiceInstaller.HasEmbeddedPayload() && VirtualDisplayDriverInstaller.HasEmbeddedPayload());
+        }
+
+        [Fact]
+        public void TheEmbeddedGraphicsLibrariesBindToEachOther()
+        {
+            // The fixture registers EmbeddedAssemblyLoader, as the program's start does. With one copy of each library the
+            // capture gets as far as the native DXGI library, which Mono lacks; two copies of one would leave the Direct3D
+            // device's constructor unmatched (MissingMethodException).
+            Assert.Throws<DllNotFoundException>(() => new DxgiDesktopCapture(Screen.PrimaryScreen.DeviceName));
         }
 
         [Fact]

@@ -129,6 +129,7 @@ namespace CalveLor { internal sealed partial class AdminMainForm : Form {
             catch (AccountNotFoundException ex)
             {
                 _adminSession = null;
+                _refreshTimer.Stop(); ShowLoginView();
                 _adminStatus.Text = "등록되지 않은 계정";
                 _adminStatus.ForeColor = UiTheme.Danger;
                 accountNotFound = ex;
@@ -137,6 +138,7 @@ namespace CalveLor { internal sealed partial class AdminMainForm : Form {
             catch (UnauthorizedAccessException ex)
             {
                 _adminSession = null;
+                _refreshTimer.Stop(); ShowLoginView();
                 _adminStatus.Text = "로그인 실패";
                 _adminStatus.ForeColor = UiTheme.Danger;
                 accountNotFound = ex;
@@ -144,6 +146,7 @@ namespace CalveLor { internal sealed partial class AdminMainForm : Form {
             catch (Exception ex)
             {
                 _adminSession = null;
+                _refreshTimer.Stop(); ShowLoginView();
                 _adminStatus.Text = "로그인 실패";
                 _adminStatus.ForeColor = UiTheme.Danger;
                 if (!automatic) MessageBox.Show(this, ex.Message, "CalveLor", MessageBoxButtons.OK, MessageBoxIcon.Error);
