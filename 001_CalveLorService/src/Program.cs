@@ -148,10 +148,10 @@ namespace CalveLorService
             // WTSGetActiveConsoleSessionId returns 0xFFFFFFFF when no session is attached. Any
             // value at or above 0x80000000 is treated as none, so the int cast never goes
             // negative.
-            uint configuredSystemSession = NativeMethods.WTSGetActiveConsoleSessionId();
+            uint sessionId = NativeMethods.WTSGetActiveConsoleSessionId();
             _interactiveUserLoggedOn =
-                configuredSystemSession < 0x80000000 &&
-                HasInteractiveShell((int)configuredSystemSession);
+                sessionId < 0x80000000 &&
+                HasInteractiveShell((int)sessionId);
 
             _stop = new ManualResetEvent(false);
             // Both brokers get the service's own directory and are started before the worker
@@ -497,7 +497,7 @@ namespace CalveLorService
             {
                 // Legacy probe cleanup runs on every check, and its failure does not block the
                 // switch below.
-                int removedProbeDevices = VirtualDisplayDevice.DisableLegacyProbeDevices();
+                int removedProbeDevices = VirtualDisplayDevice.RemoveLegacyProbeDevices();
                 if (removedProbeDevices > 0)
                 {
                     ServiceLog.Write(

@@ -68,7 +68,7 @@ namespace CalveLorService
         /// <summary>
         /// Removes every legacy probe node, present or not, and returns how many were removed.
         /// </summary>
-        public static int DisableLegacyProbeDevices()
+        public static int RemoveLegacyProbeDevices()
         {
             return ForEach(IsLegacyProbe,
                 (IntPtr set, ref DeviceInfoData device) => SetupDiCallClassInstaller(DifRemove, set, ref device));
