@@ -175,7 +175,7 @@ namespace CalveLor
                 {
                     BinaryUtil.WriteString(bw, Environment.MachineName);
                     bw.Write(WireProtocol.Version);
-                    BinaryUtil.WriteString(bw, "0.9.89");
+                    BinaryUtil.WriteString(bw, ProtocolInfo.AppVersion);
                 });
                 await channel.SendAsync(WireProtocol.Hello, hello, token).ConfigureAwait(false);
                 WireMessage reply = await channel.ReceiveAsync(token).ConfigureAwait(false);
@@ -185,52 +185,52 @@ namespace CalveLor
                     throw new System.Security.Cryptography.CryptographicException("비밀번호가 올바르지 않습니다.");
                 // These defaults are used when the peer's reply stops early; the reply is parsed
                 // field by field, and each optional field is read only if enough bytes remain.
-                string rName = "MONOBLOC";
-                int rW = 1920, rH = 1080;
-                string rVersion = "0.6.x 이하";
-                int rProtocol = 1;
+                string remoteName = "MONOBLOC";
+                int remoteWidth = 1920, remoteHeight = 1080;
+                string remoteVersion = "0.6.x 이하";
+                int remoteProtocol = 1;
                 bool canControl = true;
-                RemoteMonitor[] rMonitors = null;
+                RemoteMonitor[] remoteMonitors = null;
                 using (MemoryStream ms = new MemoryStream(reply.Body))
                 using (BinaryReader br = new BinaryReader(ms, Encoding.UTF8))
                 {
-                    rW = br.ReadInt32();
-                    rH = br.ReadInt32();
-                    rName = BinaryUtil.ReadString(br);
+                    remoteWidth = br.ReadInt32();
+                    remoteHeight = br.ReadInt32();
+                    remoteName = BinaryUtil.ReadString(br);
                     // The monitor list needs its count plus 9 bytes per monitor (two Int32 values
                     // and one Boolean); for example, a count of 2 needs 18 more bytes. A count
-                    // outside 1 to 16, or a body too short for it, leaves rMonitors null.
+                    // outside 1 to 16, or a body too short for it, leaves remoteMonitors null.
                     if (ms.Position + 4 <= ms.Length)
                     {
                         int count = br.ReadInt32();
                         if (count >= 1 && count <= 16 && ms.Length - ms.Position >= count * 9L)
                         {
-                            rMonitors = new RemoteMonitor[count];
+                            remoteMonitors = new RemoteMonitor[count];
                             for (int i = 0; i < count; i++)
-                                rMonitors[i] = new RemoteMonitor(br.ReadInt32(), br.ReadInt32(), br.ReadBoolean());
+                                remoteMonitors[i] = new RemoteMonitor(br.ReadInt32(), br.ReadInt32(), br.ReadBoolean());
                         }
                     }
                     // The protocol number and the version string each need at least four remaining
                     // bytes, and the control flag needs one; absent fields keep the defaults
                     // above.
                     if (ms.Position + 4 <= ms.Length)
-                        rProtocol = br.ReadInt32();
+                        remoteProtocol = br.ReadInt32();
                     if (ms.Position + 4 <= ms.Length)
-                        rVersion = BinaryUtil.ReadString(br);
+                        remoteVersion = BinaryUtil.ReadString(br);
                     if (ms.Position < ms.Length)
                         canControl = br.ReadBoolean();
                 }
                 // Requires an exact match; when the reply omitted the protocol field, the default
                 // of 1 is what gets compared.
-                if (rProtocol != WireProtocol.Version)
+                if (remoteProtocol != WireProtocol.Version)
                     throw new InvalidDataException("대상 PC의 통신 규격이 호환되지 않습니다. 두 PC를 최신 버전으로 업데이트하세요.");
                 // Without a usable list, a single primary monitor of the reported size is assumed.
-                if (rMonitors == null)
-                    rMonitors = new RemoteMonitor[] { new RemoteMonitor(rW, rH, true) };
-                AppLog.Info("원격 연결 승인 · 대상 " + roomId + " · 상대 버전 " + rVersion + " · 프로토콜 " + rProtocol);
+                if (remoteMonitors == null)
+                    remoteMonitors = new RemoteMonitor[] { new RemoteMonitor(remoteWidth, remoteHeight, true) };
+                AppLog.Info("원격 연결 승인 · 대상 " + roomId + " · 상대 버전 " + remoteVersion + " · 프로토콜 " + remoteProtocol);
                 // The session is created only after the whole handshake has succeeded, and Start
                 // begins the receive loop before the caller receives it.
-                var session = new ControllerSession(client, channel, rW, rH, rName, rVersion, rMonitors, canControl);
+                var session = new ControllerSession(client, channel, remoteWidth, remoteHeight, remoteName, remoteVersion, remoteMonitors, canControl);
                 session.Start();
                 return session;
             }
@@ -514,10 +514,9 @@ namespace CalveLor
             EnsureCanControl();
             // The limit is counted in UTF-8 bytes, not characters, so a 1,000-character Hangul
             // string counts as 3,000 bytes. Null text is rejected the same way.
-            if (text == null || Encoding.UTF8.GetByteCount(text) > 921600)
+            if (text == null || Encoding.UTF8.GetByteCount(text) > ClipboardSyncAgent.MaxUtf8Bytes)
                 throw new InvalidOperationException("클립보드 텍스트가 너무 큽니다.");
-            byte[] body = BinaryUtil.Build(bw => BinaryUtil.WriteString(bw, text));
-            return _channel.SendAsync(WireProtocol.Clipboard, body, _stop.Token);
+            return _channel.SendAsync(WireProtocol.Clipboard, BinaryUtil.Build(bw => BinaryUtil.WriteString(bw, text)), _stop.Token);
         }
         public async Task SendKeyStrokeAsync(int key)
         {

@@ -108,7 +108,7 @@ namespace CalveLor {
             if (h != null) h(all);
         }
 
-        private HostSession ControllerSession() {
+        private HostSession ControllingSession() {
             lock (_lock) {
                 // Returns the first match in join order. If none match, it throws, so
                 // SendFileAsync and SendFilePickerStatusAsync throw InvalidOperationException.
@@ -117,8 +117,8 @@ namespace CalveLor {
             throw new InvalidOperationException("제어 가능한 원격 연결이 없습니다.");
         }
 
-        public Task SendFileAsync(string path) { return ControllerSession().SendFileAsync(path); }
-        public Task SendFilePickerStatusAsync(string status) { return ControllerSession().SendFilePickerStatusAsync(status); }
+        public Task SendFileAsync(string path) { return ControllingSession().SendFileAsync(path); }
+        public Task SendFilePickerStatusAsync(string status) { return ControllingSession().SendFilePickerStatusAsync(status); }
 
         private void RaiseStatus(string status) { var h = StatusChanged; if (h != null) h(status); }
 

@@ -149,7 +149,7 @@ namespace CalveLor
             // result means the remote is older and a positive one means this program is older. Any
             // difference is shown bold in the danger colour; equality is shown in the success
             // colour.
-            int versionComparison = VersionUtil.Compare(session.RemoteVersion, "0.9.89");
+            int versionComparison = VersionUtil.Compare(session.RemoteVersion, ProtocolInfo.AppVersion);
             string participantVersion = versionComparison < 0
                 ? "대상 v" + session.RemoteVersion + " · 최신 v0.9.89 · 업데이트 필요"
                 : versionComparison > 0
@@ -949,7 +949,7 @@ namespace CalveLor
                 try
                 {
                     var info = await source;
-                    if (info.Entries.Count > 0) await _session.SendKeyStrokeAsync(0x1B).ConfigureAwait(false);
+                    if (info.Entries.Count > 0) await _session.SendKeyStrokeAsync((int)Keys.Escape).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
