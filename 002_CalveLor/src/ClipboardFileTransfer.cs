@@ -154,7 +154,7 @@ namespace CalveLor
                     BinaryUtil.WriteString(writer, directory);
             });
             await channel.SendAsync(
-                    24,
+                    WireProtocol.ClipboardFiles,
                     control,
                     token)
                 .ConfigureAwait(false);

@@ -313,7 +313,7 @@ namespace CalveLor
             AutoScroll = true;
             // At 144 DPI or more, sets a scaled scroll minimum so the layout scrolls instead of
             // being squeezed.
-            Shown += delegate { int scaled2 = UiDpi.GetDpi(this); if (scaled2 >= 144) AutoScrollMinSize = new Size(UiDpi.Scale(820, scaled2), UiDpi.Scale(480, scaled2)); };
+            Shown += delegate { int dpi = UiDpi.GetDpi(this); if (dpi >= 144) AutoScrollMinSize = new Size(UiDpi.Scale(820, dpi), UiDpi.Scale(480, dpi)); };
 
             Panel header = new Panel { Dock = DockStyle.Top, Height = 58, BackColor = UiTheme.Surface };
             header.Controls.Add(new Label { Text = "⇄  파일 전송", AutoSize = true, Font = new Font("Segoe UI", 14, FontStyle.Bold), ForeColor = UiTheme.Text, Location = new Point(16, 8) });

@@ -441,12 +441,12 @@ namespace CalveLor
                 }
                 // All tree types go to HandleTreeAsync, which re-checks the range and returns
                 // false outside 26 to 30.
-                case 26:  // 보관함 시작
+                case BeginTree:  // 보관함 시작
                     return await HandleTreeAsync(message).ConfigureAwait(false);
-                case 27:  // 보관함 끝
-                case 28:  // 가져오기 요청
-                case 29:  // 보관함 응답
-                case 30:  // 보관함 취소
+                case EndTree:  // 보관함 끝
+                case PullTree:  // 가져오기 요청
+                case TreeReply:  // 보관함 응답
+                case AbortTree:  // 보관함 취소
                     return await HandleTreeAsync(message).ConfigureAwait(false);
                 default:
                     return false;
@@ -515,8 +515,8 @@ namespace CalveLor
                         w.Write(id.ToByteArray());
                         BinaryUtil.WriteString(w, destination);
                         w.Write(overwrite);
-                        w.Write((int)tree.Files.Count);
-                        w.Write((int)tree.Folders.Count);
+                        w.Write(tree.Files.Count);
+                        w.Write(tree.Folders.Count);
                         w.Write(tree.TotalBytes);
                     }).ConfigureAwait(false);
                     foreach (var file in tree.Files)
@@ -544,7 +544,7 @@ namespace CalveLor
                 catch
                 {
                     // 중단을 알려 상대가 보관함을 치우게 한다.
-                    try { NetUtil.Ignore(_channel.SendAsync(30, id.ToByteArray(), _token)); } catch { }
+                    try { NetUtil.Ignore(_channel.SendAsync(AbortTree, id.ToByteArray(), _token)); } catch { }
                     throw;
                 }
             }

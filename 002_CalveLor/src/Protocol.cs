@@ -16,7 +16,7 @@ namespace CalveLor
     }
 
     /// <summary>
-    /// Message types inside a SecureChannel. ClipboardFiles is sent as the literal 24 by
+    /// Message types inside a SecureChannel. ClipboardFiles is sent by
     /// ClipboardFileTransfer, ShellQuery matches ShellDrag.Query, and 8–11 and 26–30 belong to
     /// FileTransferManager's own types, so no constant here takes them.
     /// </summary>

@@ -42,8 +42,8 @@ namespace CalveLor
                 {
                     // E.g. "42% · 3/7" is replaced by the shorter "전송 42%" when it is wider than
                     // the client area less padding and an 8-pixel margin.
-                    Size tw = TextRenderer.MeasureText(text, Font);
-                    if (tw.Width > ClientSize.Width - Padding.Horizontal - 8)
+                    Size textSize = TextRenderer.MeasureText(text, Font);
+                    if (textSize.Width > ClientSize.Width - Padding.Horizontal - 8)
                         text = "전송 " + shown.Percent + "%";
                 }
             }

@@ -146,7 +146,7 @@ namespace CalveLor
                 // Started is raised on whichever thread called Start, so the refresh is marshalled
                 // to the control's thread; an InvalidOperationException from a handle lost in the
                 // meantime is ignored.
-                try { owner.BeginInvoke((Delegate)refresh); }
+                try { owner.BeginInvoke(refresh); }
                 catch (InvalidOperationException) { }
             };
             timer.Tick += (object sender, EventArgs e) => refresh();

@@ -64,20 +64,20 @@ namespace CalveLor
             {
                 // Anonymous pipes are one-way, so each direction needs its own pair. Each endpoint
                 // writes into a pipe whose read end belongs to the other endpoint.
-                AnonymousPipeServerStream serverToClient = new AnonymousPipeServerStream(PipeDirection.Out);
-                AnonymousPipeClientStream clientRead = new AnonymousPipeClientStream(
-                    PipeDirection.In,
-                    serverToClient.GetClientHandleAsString());
                 AnonymousPipeServerStream clientToServer = new AnonymousPipeServerStream(PipeDirection.Out);
                 AnonymousPipeClientStream serverRead = new AnonymousPipeClientStream(
                     PipeDirection.In,
                     clientToServer.GetClientHandleAsString());
+                AnonymousPipeServerStream serverToClient = new AnonymousPipeServerStream(PipeDirection.Out);
+                AnonymousPipeClientStream clientRead = new AnonymousPipeClientStream(
+                    PipeDirection.In,
+                    serverToClient.GetClientHandleAsString());
 
-                // The client reads from `serverRead`, which `clientToServer` feeds, and writes to
-                // `serverToClient`, which `clientRead` drains. That `clientRead` is the server's
+                // The client reads from `clientRead`, which `serverToClient` feeds, and writes to
+                // `clientToServer`, which `serverRead` drains. That `serverRead` is the server's
                 // read side, so the two streams are cross-wired.
-                clientStream = new DuplexStream(serverRead, serverToClient);
-                serverStream = new DuplexStream(clientRead, clientToServer);
+                clientStream = new DuplexStream(clientRead, clientToServer);
+                serverStream = new DuplexStream(serverRead, serverToClient);
                 // Both endpoints are built with identical arguments.
                 clientChannel = new SecureChannel(clientStream, "transfer-test-password", "123456789");
                 serverChannel = new SecureChannel(serverStream, "transfer-test-password", "123456789");
