@@ -103,7 +103,7 @@ namespace CalveLor {
                         Enabled = true,
                         Online = true,
                         Role = "managed",
-                        Version = "0.9.89"
+                        Version = ProtocolInfo.AppVersion
                     });
                 }
                 using (var settingsForm = new AccountDeviceSettingsForm(selectableDevices, managedDeviceIds)) {

@@ -30,7 +30,7 @@ namespace CalveLor {
         if(!device.DirectEnabled){ MessageBox.Show(this,"선택한 관리용 PC는 직접 연결이 차단되어 있습니다.","CalveLor",MessageBoxButtons.OK,MessageBoxIcon.Information); return; }
         // Only the primary admin is prompted; other admins send an empty secret, and cancelling
         // ends before any target is reserved.
-        var localSecret=""; if(_adminSession.IsPrimaryAdmin){ using(var prompt=new PasswordPromptForm("관리용 PC 연결","공용 관리자 비밀번호 또는 대상 PC 전용 비밀번호를 입력하세요.")){ if(prompt.ShowDialog(this)!=DialogResult.OK)return; localSecret=prompt.Password; } }
+        var targetPassword=""; if(_adminSession.IsPrimaryAdmin){ using(var prompt=new PasswordPromptForm("관리용 PC 연결","공용 관리자 비밀번호 또는 대상 PC 전용 비밀번호를 입력하세요.")){ if(prompt.ShowDialog(this)!=DialogResult.OK)return; targetPassword=prompt.Password; } }
         if(!TryBeginRemoteTarget(device.Id,device.Name)) return;
         var opened=false; _connect.Enabled=false;
         _adminStatus.Text="관리용 PC 인증 중...";
@@ -38,7 +38,7 @@ namespace CalveLor {
           try{
             AdminApi.DirectAuthorization auth;
             // Authorization and connection each get their own 25-second token source.
-            using(var cancel=new CancellationTokenSource(TimeSpan.FromSeconds(25))){ auth=await AdminApi.AuthorizeDirectAsync(_adminSession,_adminSession.IsPrimaryAdmin?_localConfig:null,device.Id,localSecret,cancel.Token); }
+            using(var cancel=new CancellationTokenSource(TimeSpan.FromSeconds(25))){ auth=await AdminApi.AuthorizeDirectAsync(_adminSession,_adminSession.IsPrimaryAdmin?_localConfig:null,device.Id,targetPassword,cancel.Token); }
             // A wrong admin password throws here, and the catch then cancels the target and
             // refreshes the list.
             var targetKey=OrgCrypto.Decrypt(auth.EncryptedAccessKey,_adminSession.Password);
@@ -55,7 +55,7 @@ namespace CalveLor {
       }
       // Reserved before key decryption, so each early return below must cancel it.
       if(!TryBeginRemoteTarget(device.Id,device.Name)) return;
-      bool savedOpened=false;
+      bool remoteShown=false;
       // The decrypted key is cached on the device, and a decryption failure leaves it null for the
       // check below.
       if(string.IsNullOrEmpty(device.AccessKey)){ try{device.AccessKey=OrgCrypto.Decrypt(device.EncryptedAccessKey,_adminSession.Password);}catch{device.AccessKey=null;} }
@@ -65,11 +65,11 @@ namespace CalveLor {
         try{
           using(var cancel=new CancellationTokenSource(TimeSpan.FromSeconds(25))){
             // "-" goes where the management path passes the server's ticket.
-            var controller=await ControllerSession.ConnectAsync("203.0.113.10",47831,_adminSession.Token,_adminSession.IsPrimaryAdmin?_localConfig:null,device.Id,device.AccessKey,"-",cancel.Token); ShowRemoteTarget(device.Id,device.Name,controller); savedOpened=true;
+            var controller=await ControllerSession.ConnectAsync("203.0.113.10",47831,_adminSession.Token,_adminSession.IsPrimaryAdmin?_localConfig:null,device.Id,device.AccessKey,"-",cancel.Token); ShowRemoteTarget(device.Id,device.Name,controller); remoteShown=true;
           }
         }catch(Exception ex){ _adminStatus.Text="연결 실패"; CancelRemoteTarget(device.Id); AppLog.Error("관리 대상 PC 연결 실패 · 대상 "+device.Id,ex); MessageBox.Show(this,ex.Message,"CalveLor",MessageBoxButtons.OK,MessageBoxIcon.Error); NetUtil.Ignore(RefreshDevicesAsync(false)); }
       }
-      finally{ if(savedOpened) UpdateSelectionState(); else CancelRemoteTarget(device.Id); }
+      finally{ if(remoteShown) UpdateSelectionState(); else CancelRemoteTarget(device.Id); }
     }
 
 

@@ -37,7 +37,7 @@ namespace CalveLor {
         /// BeginInvoke without waiting. It does nothing once the form is disposed, so late
         /// callbacks from background work cannot touch dead controls.
         /// </summary>
-        private void Ui(Action action) { if (IsDisposed) return; if (InvokeRequired) BeginInvoke((Delegate)action); else action(); }
+        private void Ui(Action action) { if (IsDisposed) return; if (InvokeRequired) BeginInvoke(action); else action(); }
         /// <summary>
         /// A null device yields false. Otherwise the device must be enabled, must not be this
         /// computer, and must have the role "manager" or "owner".
@@ -111,7 +111,7 @@ namespace CalveLor {
             /// from version 0.9.51 up to, but not including, 0.9.89. So 0.9.70 is enabled, while
             /// 0.9.40 and 0.9.89 are not. Reboot is allowed from 0.9.66.
             /// </summary>
-            public void OnMenuOpening(object sender, System.ComponentModel.CancelEventArgs e) { ManagedDevice device = Form._devices.SelectedItems.Count == 1 ? Form._devices.SelectedItems[0].Tag as ManagedDevice : null; bool canExecute = device != null && !Form.IsThisComputer(device) && device.Enabled && device.Online; if (!canExecute) { updateSelectedDevice.Text = "온라인 PC를 선택하세요"; updateSelectedDevice.Enabled = false; rebootSelectedDevice.Text = "온라인 PC를 선택하세요"; rebootSelectedDevice.Enabled = false; return; } if (VersionUtil.Compare(device.Version, "0.9.51") < 0) { updateSelectedDevice.Text = "최초 자동 업데이트 대기 중"; updateSelectedDevice.Enabled = false; } else if (VersionUtil.Compare(device.Version, "0.9.89") >= 0) { updateSelectedDevice.Text = "이미 최신 버전입니다"; updateSelectedDevice.Enabled = false; } else { updateSelectedDevice.Text = "이 PC 지금 업데이트"; updateSelectedDevice.Enabled = true; } if (VersionUtil.Compare(device.Version, "0.9.66") < 0) { rebootSelectedDevice.Text = "재부팅 기능은 v0.9.66부터 사용 가능"; rebootSelectedDevice.Enabled = false; } else { rebootSelectedDevice.Text = "이 PC 재부팅"; rebootSelectedDevice.Enabled = true; } }
+            public void OnMenuOpening(object sender, System.ComponentModel.CancelEventArgs e) { ManagedDevice device = Form._devices.SelectedItems.Count == 1 ? Form._devices.SelectedItems[0].Tag as ManagedDevice : null; bool canExecute = device != null && !Form.IsThisComputer(device) && device.Enabled && device.Online; if (!canExecute) { updateSelectedDevice.Text = "온라인 PC를 선택하세요"; updateSelectedDevice.Enabled = false; rebootSelectedDevice.Text = "온라인 PC를 선택하세요"; rebootSelectedDevice.Enabled = false; return; } if (VersionUtil.Compare(device.Version, "0.9.51") < 0) { updateSelectedDevice.Text = "최초 자동 업데이트 대기 중"; updateSelectedDevice.Enabled = false; } else if (VersionUtil.Compare(device.Version, ProtocolInfo.AppVersion) >= 0) { updateSelectedDevice.Text = "이미 최신 버전입니다"; updateSelectedDevice.Enabled = false; } else { updateSelectedDevice.Text = "이 PC 지금 업데이트"; updateSelectedDevice.Enabled = true; } if (VersionUtil.Compare(device.Version, "0.9.66") < 0) { rebootSelectedDevice.Text = "재부팅 기능은 v0.9.66부터 사용 가능"; rebootSelectedDevice.Enabled = false; } else { rebootSelectedDevice.Text = "이 PC 재부팅"; rebootSelectedDevice.Enabled = true; } }
         }
         /// <summary>
         /// The list metrics are applied before the columns are laid out because the column layout

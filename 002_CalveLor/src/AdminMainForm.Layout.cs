@@ -403,8 +403,7 @@ sealed partial class AdminMainForm : Form
         _lastRefresh.Text="마지막 확인: 21:30:00"; _lastRefresh.ForeColor=UiTheme.Success;
         _deviceSearch.Enabled=true;
         _devices.Items.Add(new ListViewItem(new[]{"ORION-LAB","142676636","온라인","v0.9.11","2026-10-14 21:30"}){ForeColor=UiTheme.Success});
-        var local=new ListViewItem(new[]{"MELVARO-ORION","366720669","이 PC","v0.9.11","2026-10-14 21:30"}){ForeColor=UiTheme.Muted,BackColor=UiTheme.SurfaceMuted};
-        _devices.Items.Add(local);
+        _devices.Items.Add(new ListViewItem(new[]{"MELVARO-ORION","366720669","이 PC","v0.9.11","2026-10-14 21:30"}){ForeColor=UiTheme.Muted,BackColor=UiTheme.SurfaceMuted});
         _devices.Items.Add(new ListViewItem(new[]{"Melvaro_CCTV","434134427","온라인","미확인","2026-10-14 21:29"}){ForeColor=UiTheme.Success});
         _devices.Items.Add(new ListViewItem(new[]{"JG14-S01-10.10.14.101","115456264","온라인","v0.9.66","2026-11-05 09:30"}){ForeColor=UiTheme.Success});
         _devices.Items.Add(new ListViewItem(new[]{"JG14-S02-10.10.14.102","508993796","온라인","v0.9.66","2026-11-05 09:30"}){ForeColor=UiTheme.Success});
@@ -472,7 +471,7 @@ sealed partial class AdminMainForm : Form
             string source=AppUpdater.StageLocalRelease(executablePath,selectedVersion);
             ShowFromTray();
             var answer=MessageBox.Show(this,"현재 실행 중: CalveLor 0.9.89" +
-                "\n선택한 파일: CalveLor " + selectedVersion + " (" + (VersionUtil.Compare(selectedVersion,"0.9.89")>0 ? "새 버전" : VersionUtil.Compare(selectedVersion,"0.9.89")<0 ? "이전 버전" : "동일 버전") + ")" +
+                "\n선택한 파일: CalveLor " + selectedVersion + " (" + (VersionUtil.Compare(selectedVersion,ProtocolInfo.AppVersion)>0 ? "새 버전" : VersionUtil.Compare(selectedVersion,ProtocolInfo.AppVersion)<0 ? "이전 버전" : "동일 버전") + ")" +
                 "\n\n" + source + "\n\n현재 프로그램을 종료하고 선택한 파일로 전환할까요?",
                 "CalveLor 버전 전환",
                 MessageBoxButtons.YesNo,MessageBoxIcon.Question);
@@ -523,8 +522,7 @@ sealed partial class AdminMainForm : Form
         _replacementStarting=true;
         try
         {
-            string currentPath=Application.ExecutablePath;
-            AppUpdater.StartReplacement(executablePath,currentPath,startInBackground);
+            AppUpdater.StartReplacement(executablePath,Application.ExecutablePath,startInBackground);
             // `_reallyExit` lets `OnClosing` allow the coming close. The close is delayed 500 ms
             // on the UI thread by a one-shot Windows Forms timer.
             _reallyExit=true;

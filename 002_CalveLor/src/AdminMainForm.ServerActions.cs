@@ -148,7 +148,7 @@ namespace CalveLor
         /// Declared async void so an event can start it without awaiting; every await and step sits
         /// inside a try block, so no exception leaves the method.
         /// </summary>
-        private async void PollAdminFilePickerAsync(HostSession requester)
+        private async void HandleFilePickerRequestAsync(HostSession requester)
         {
             // The requesting viewer's session is used for the whole exchange, so the file and every
             // status reach the viewer that asked even if _hostSession changes while the dialog is open.
@@ -205,8 +205,7 @@ namespace CalveLor
                 int online = 0, total = 0;
                 foreach (ManagedDevice check in devices)
                 {
-                    bool isLocalPc = IsThisComputer(check);
-                    if (isLocalPc) _localRole = string.IsNullOrEmpty(check.Role) ? "managed" : check.Role;
+                    if (IsThisComputer(check)) _localRole = string.IsNullOrEmpty(check.Role) ? "managed" : check.Role;
                     string managedRole = string.IsNullOrEmpty(check.Role) ? "managed" : check.Role;
                     if (!check.Enabled || managedRole != "managed") continue;
                     total++; if (check.Online) online++;

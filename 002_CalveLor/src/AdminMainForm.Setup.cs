@@ -1,7 +1,7 @@
 /*
  * Builds the admin window: every readonly control in the UiTheme look, the device list with its
  * columns and context menu, the timers and the tray icon, and wires the handlers of the other
- * pieces to them. The window starts in the signed-out state that Logout leaves and shows the login
+ * partial files to them. The window starts in the signed-out state that Logout leaves and shows the login
  * view. Outside preview mode it loads this PC's configuration and starts the agent when the PC is
  * registered; preview mode (every self-test and preview switch) skips configuration, agent, timers,
  * the Shown sign-in and the tray. Also holds the view switches, the device filter, the selection
@@ -375,7 +375,7 @@ namespace CalveLor
             var pool = new HostSessionPool("203.0.113.10", 47831, _localConfig.DeviceId, _localConfig.AccessKey, _localConfig.DeviceToken);
             pool.StatusChanged += status => Ui(() => _agentStatus.Text = "● " + status);
             pool.ParticipantsChanged += participants => Ui(() => { _localParticipants = participants; OnParticipantsChanged(this, EventArgs.Empty); });
-            pool.FilePickerRequested += requester => Ui(() => PollAdminFilePickerAsync(requester));
+            pool.FilePickerRequested += requester => Ui(() => HandleFilePickerRequestAsync(requester));
             pool.UpdateRequested += () => Ui(() => NetUtil.Ignore(RunUpdateCheckAsync(false)));
             pool.RebootRequested += () => ThreadPool.QueueUserWorkItem(delegate
             {

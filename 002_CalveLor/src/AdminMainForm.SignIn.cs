@@ -68,7 +68,7 @@ namespace CalveLor { internal sealed partial class AdminMainForm : Form {
             if (_adminSession != null) return true;
             _login.Enabled = false;
             _adminStatus.Text = "로그인 중...";
-            UnauthorizedAccessException accountNotFound = null;
+            UnauthorizedAccessException loginRejection = null;
             bool registrationOffered = false;
             try
             {
@@ -132,7 +132,7 @@ namespace CalveLor { internal sealed partial class AdminMainForm : Form {
                 _refreshTimer.Stop(); ShowLoginView();
                 _adminStatus.Text = "등록되지 않은 계정";
                 _adminStatus.ForeColor = UiTheme.Danger;
-                accountNotFound = ex;
+                loginRejection = ex;
                 registrationOffered = true;
             }
             catch (UnauthorizedAccessException ex)
@@ -141,7 +141,7 @@ namespace CalveLor { internal sealed partial class AdminMainForm : Form {
                 _refreshTimer.Stop(); ShowLoginView();
                 _adminStatus.Text = "로그인 실패";
                 _adminStatus.ForeColor = UiTheme.Danger;
-                accountNotFound = ex;
+                loginRejection = ex;
             }
             catch (Exception ex)
             {
@@ -153,7 +153,7 @@ namespace CalveLor { internal sealed partial class AdminMainForm : Form {
                 return false;
             }
             finally { _login.Enabled = true; }
-            if (accountNotFound == null) return false;
+            if (loginRejection == null) return false;
             // Account creation is offered only on manual sign-ins and never for the "admin"
             // username. After creation, a fresh sign-in runs with the same credentials.
             if (!automatic && registrationOffered && !string.Equals(username, "admin", StringComparison.OrdinalIgnoreCase))
@@ -170,7 +170,7 @@ namespace CalveLor { internal sealed partial class AdminMainForm : Form {
                 }
             }
             if (!automatic)
-                MessageBox.Show(this, accountNotFound.Message, "CalveLor", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(this, loginRejection.Message, "CalveLor", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return false;
         }
         /// <summary>

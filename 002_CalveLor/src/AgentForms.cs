@@ -82,7 +82,7 @@ namespace CalveLor
                     // An interactive second launch sends its own path and version to the running
                     // instance, and an "ERROR|" reply is shown only if switching to a legacy
                     // instance also fails; every such exit returns 4.
-                    if (!acquired) { if (!startup) { string status = SingleInstanceCoordinator.RequestInstall(Application.ExecutablePath, "0.9.89"); if (status.StartsWith("ERROR|", StringComparison.Ordinal) && !LegacyInstanceSwitcher.TrySwitchToCurrentFile()) MessageBox.Show(status.Substring(6), "CalveLor 0.9.89", MessageBoxButtons.OK, MessageBoxIcon.Warning); } AppLog.Info(installUpdate ? "업데이트 후 단일 실행 잠금 획득 실패 · 서비스 복구 대기" : "이미 실행 중인 CalveLor 감지"); return 4; }
+                    if (!acquired) { if (!startup) { string status = SingleInstanceCoordinator.RequestInstall(Application.ExecutablePath, ProtocolInfo.AppVersion); if (status.StartsWith("ERROR|", StringComparison.Ordinal) && !LegacyInstanceSwitcher.TrySwitchToCurrentFile()) MessageBox.Show(status.Substring(6), "CalveLor 0.9.89", MessageBoxButtons.OK, MessageBoxIcon.Warning); } AppLog.Info(installUpdate ? "업데이트 후 단일 실행 잠금 획득 실패 · 서비스 복구 대기" : "이미 실행 중인 CalveLor 감지"); return 4; }
                     try { LegacyInstallCleanup.Run(); } catch (Exception ex) { AppLog.Error("구버전 설치 파일 정리 실패", ex); }
                     Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
                     // The coordinator is created after the form so it can take
@@ -112,7 +112,7 @@ namespace CalveLor
             // Compared case-insensitively, as Windows paths are.
             if(String.Equals(current,managed,StringComparison.OrdinalIgnoreCase))return false;
             Directory.CreateDirectory(AppPaths.InstallDirectory);
-            if(!File.Exists(managed) || VersionUtil.Compare(VersionUtil.GetFileVersion(managed),"0.9.89")!=0)
+            if(!File.Exists(managed) || VersionUtil.Compare(VersionUtil.GetFileVersion(managed),ProtocolInfo.AppVersion)!=0)
             {
                 // The process id keeps concurrent installers from sharing one temp file.
                 string temp=managed+".installing-"+Process.GetCurrentProcess().Id;
@@ -121,7 +121,7 @@ namespace CalveLor
                 try {
                     if(File.Exists(temp))File.Delete(temp);
                     File.Copy(current,temp,true);
-                    if(VersionUtil.Compare(VersionUtil.GetFileVersion(temp),"0.9.89")!=0)
+                    if(VersionUtil.Compare(VersionUtil.GetFileVersion(temp),ProtocolInfo.AppVersion)!=0)
                         throw new InvalidDataException("복사한 실행 파일의 버전 정보가 일치하지 않습니다.");
                     // File.Move fails when the target exists, hence the delete first.
                     if(File.Exists(managed))File.Delete(managed);
@@ -170,7 +170,7 @@ namespace CalveLor
             try
             {
                 using (Graphics graphics = control.CreateGraphics())
-                    return Math.Max(96, (int)Math.Round((double)graphics.DpiX));
+                    return Math.Max(96, (int)Math.Round(graphics.DpiX));
             }
             catch { return 96; }
         }
@@ -271,14 +271,14 @@ namespace CalveLor
             using (Stream stream = typeof(BrandAssets).Assembly.GetManifestResourceStream("CalveLor.MaterialSettingsOutlined48.png"))
                 if (stream == null) return null;
                 else using (Image source = Image.FromStream(stream, true, true))
-                    using (Bitmap tinted = new Bitmap(source, new Size(size, size)))
+                    using (Bitmap scaled = new Bitmap(source, new Size(size, size)))
                     {
                         Bitmap result = new Bitmap(size, size, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                         // Keeps each pixel's alpha and replaces its colour with UiTheme.Muted, so
                         // the icon's shape stays and only its colour changes.
                         for (int y = 0; y < size; y++) for (int x = 0; x < size; x++)
                         {
-                            Color pixel = tinted.GetPixel(x, y);
+                            Color pixel = scaled.GetPixel(x, y);
                             result.SetPixel(x, y, Color.FromArgb(pixel.A, UiTheme.Muted.R, UiTheme.Muted.G, UiTheme.Muted.B));
                         }
                         return result;

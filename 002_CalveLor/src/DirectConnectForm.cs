@@ -47,8 +47,7 @@ namespace CalveLor
             Controls.Add(new Label { Text = passwordRequired ? "장치 ID 입력칸을 누르면 관리용 PC와 OWNER 목록이 표시됩니다.\n공용 관리자 비밀번호 또는 대상 PC 전용 비밀번호를 입력하세요." : "장치 ID 입력칸을 누르면 이 계정 전용 관리용 PC와 OWNER 목록이 표시됩니다.\n별도 연결 비밀번호는 필요하지 않습니다.", Location = new Point(26, 20), Size = new Size(410, 47), ForeColor = UiTheme.Muted });
             Controls.Add(new Label { Text = "장치 ID", AutoSize = true, Location = new Point(26, 82), ForeColor = UiTheme.Muted });
             _deviceId = new TextBox { Location = new Point(26, 105), Width = 418, MaxLength = 9 }; UiTheme.TextBox(_deviceId); NativeTextBox.SetCueBanner(_deviceId, "장치 ID 또는 컴퓨터 이름으로 관리용 PC 검색"); Controls.Add(_deviceId);
-            var passwordLabel = new Label { Text = "접속 비밀번호", AutoSize = true, Location = new Point(26, 326), ForeColor = UiTheme.Muted, Visible = passwordRequired };
-            Controls.Add(passwordLabel);
+            Controls.Add(new Label { Text = "접속 비밀번호", AutoSize = true, Location = new Point(26, 326), ForeColor = UiTheme.Muted, Visible = passwordRequired });
             _password = new TextBox { Location = new Point(26, 349), Width = 418, UseSystemPasswordChar = true, MaxLength = 128, Visible = passwordRequired }; UiTheme.TextBox(_password); Controls.Add(_password);
             Controls.Add(new Label { Text = "장치 ID 입력칸을 누르면 등록된 관리용 PC와 OWNER가 자동완성으로 표시됩니다.", Location = new Point(28, passwordRequired ? 393 : 326), Size = new Size(416, 38), ForeColor = UiTheme.Muted });
 

@@ -47,13 +47,13 @@ namespace CalveLor
             };
             Controls.Add(info);
 
-            var label1 = new Label { Left = 24, Top = 78, Width = 90, Text = "아이디" };
+            var usernameLabel = new Label { Left = 24, Top = 78, Width = 90, Text = "아이디" };
             _username = new TextBox { Left = 118, Top = 74, Width = 280, Text = "admin" };
-            var label2 = new Label { Left = 24, Top = 116, Width = 90, Text = "비밀번호" };
+            var passwordLabel = new Label { Left = 24, Top = 116, Width = 90, Text = "비밀번호" };
             _password = new TextBox { Left = 118, Top = 112, Width = 280, UseSystemPasswordChar = true };
-            Controls.Add(label1);
+            Controls.Add(usernameLabel);
             Controls.Add(_username);
-            Controls.Add(label2);
+            Controls.Add(passwordLabel);
             Controls.Add(_password);
 
             var cancel = new Button { Left = 218, Top = 170, Width = 85, Height = 34, Text = "취소", DialogResult = DialogResult.Cancel };
