@@ -328,14 +328,14 @@ namespace CalveLor
             return new PermissionSession(permissionToken, parts[1], parts[2].ToLowerInvariant());
         }
         /// <summary>
-        /// Enrolls this PC under the admin session. The local variable named wrap is the plain
-        /// device access key; only its password-encrypted form is sent.
+        /// Enrolls this PC under the admin session with a freshly generated device access key; only
+        /// its password-encrypted form is sent.
         /// </summary>
         public static async Task<DeviceConfig> EnrollOrRecoverAsync(AdminSession session, string deviceName, string machineHash, CancellationToken token)
         {
-            string wrap = RandomCode.Password() + "-" + RandomCode.Password();
-            string encryptedWrap = OrgCrypto.Encrypt(wrap, session.Password);
-            string command = "ENROLL3 " + session.Token + " " + TextEncoding.Base64Url(deviceName) + " " + TextEncoding.Base64Url(encryptedWrap) + " " + machineHash;
+            string deviceAccessKey = RandomCode.Password() + "-" + RandomCode.Password();
+            string wrapByPassword = OrgCrypto.Encrypt(deviceAccessKey, session.Password);
+            string command = "ENROLL3 " + session.Token + " " + TextEncoding.Base64Url(deviceName) + " " + TextEncoding.Base64Url(wrapByPassword) + " " + machineHash;
             string r = await CommandAsync(command, token).ConfigureAwait(false);
             if (r == "DENIED") throw new UnauthorizedAccessException("장치 등록이 거부되었습니다.");
             string[] p = r.Split(' ');
@@ -343,7 +343,7 @@ namespace CalveLor
             if (p.Length != 5 || p[0] != "DEVICE") throw new System.IO.IOException("장치 등록 서버 응답 오류");
             // AccessKey is always the value generated locally above, never one read from the
             // reply.
-            return new DeviceConfig { DeviceId = p[1], DeviceToken = p[2], AccessKey = wrap, DeviceName = Encoding.UTF8.GetString(TextEncoding.FromBase64Url(p[3])) };
+            return new DeviceConfig { DeviceId = p[1], DeviceToken = p[2], AccessKey = deviceAccessKey, DeviceName = Encoding.UTF8.GetString(TextEncoding.FromBase64Url(p[3])) };
         }
         /// <summary>
         /// Both CLAIMED and CONFLICT are returned as strings rather than thrown, so the caller must
@@ -368,8 +368,7 @@ namespace CalveLor
             // Substring(8) drops "DEVICES "; the rest is Base64Url of a UTF-8 JSON array of device
             // records.
             var json = Encoding.UTF8.GetString(TextEncoding.FromBase64Url(r.Substring(8)));
-            var serializer = new JavaScriptSerializer();
-            var items = serializer.Deserialize<DeviceDto[]>(json);
+            var items = new JavaScriptSerializer().Deserialize<DeviceDto[]>(json);
             var list = new List<ManagedDevice>();
             // An empty or null role defaults to "managed" and a null version becomes "", so
             // callers never see null in either; the other list methods use the same mapping.
@@ -511,9 +510,9 @@ namespace CalveLor
             // The web path is used when there is no source config or the session is not a primary
             // admin. A primary admin with a config sends DIRECT_AUTH2 with the source device's
             // credentials.
-            bool weblayer = source == null || !session.IsPrimaryAdmin;
+            bool useWebPath = source == null || !session.IsPrimaryAdmin;
             string wirePassword = string.IsNullOrEmpty(password) ? "-" : TextEncoding.Base64Url(password);
-            string command = weblayer
+            string command = useWebPath
                 ? "WEB_DIRECT_AUTH " + session.Token + " " + targetId + " " + wirePassword
                 : "DIRECT_AUTH2 " + session.Token + " " + source.DeviceId + " " + source.DeviceToken +
                   " " + targetId + " " + wirePassword;

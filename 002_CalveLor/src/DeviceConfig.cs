@@ -160,8 +160,7 @@ namespace CalveLor {
             using (var key = Registry.CurrentUser.CreateSubKey(RegistryPath))
                 key.SetValue(RegistryConfigValue, protectedBytes, RegistryValueKind.Binary);
             SaveMachine(this);
-            string exe = System.Windows.Forms.Application.ExecutablePath;
-            ElevatedAutoStart.Register(exe);
+            ElevatedAutoStart.Register(System.Windows.Forms.Application.ExecutablePath);
         }
     }
 
@@ -217,7 +216,7 @@ namespace CalveLor {
                 }
             } catch (Exception ex) {
                 AppLog.Error("SYSTEM 일회성 부트스트랩 복구 실패", ex);
-                MaintenanceStatus.Write("BOOTSTRAP_FAILED", "0.9.89",
+                MaintenanceStatus.Write("BOOTSTRAP_FAILED", ProtocolInfo.AppVersion,
                     ex.Message);
                 return 5;
             }
@@ -278,12 +277,12 @@ namespace CalveLor {
                 // With warnings, the detail joins them with " | ", for example "가상 모니터: x | 복구 작업:
                 // y".
                 MaintenanceStatus.Write(warnings.Count == 0 ? "SUCCESS" : "SUCCESS_WITH_WARNINGS",
-                    "0.9.89",
+                    ProtocolInfo.AppVersion,
                     warnings.Count == 0 ? null : string.Join(" | ", warnings.ToArray()));
                 return 0;
             } catch (Exception ex) {
                 AppLog.Error("SYSTEM 무인 유지보수 실패", ex);
-                MaintenanceStatus.Write("FAILED", "0.9.89", ex.Message);
+                MaintenanceStatus.Write("FAILED", ProtocolInfo.AppVersion, ex.Message);
                 return 5;
             }
         }
@@ -302,15 +301,15 @@ namespace CalveLor {
                     "CalveLor");
                 Directory.CreateDirectory(directory);
                 string temp = Path.Combine(directory, "maintenance-status.tmp");
-                string source = Path.Combine(directory, "maintenance-status.txt");
+                string statusFile = Path.Combine(directory, "maintenance-status.txt");
                 string line = DateTime.UtcNow.ToString("O") + "\t" + (state ?? "") + "\t" +
                     (version ?? "") + "\t" +
                     (detail ?? "").Replace("\r", " ").Replace("\n", " ");
                 File.WriteAllText(temp, line, Encoding.UTF8);
                 // The line is written to a temp file first, then swapped in, so a reader never
                 // sees a half-written status.
-                if (File.Exists(source)) File.Replace(temp, source, null, true);
-                else File.Move(temp, source);
+                if (File.Exists(statusFile)) File.Replace(temp, statusFile, null, true);
+                else File.Move(temp, statusFile);
             } catch {}
         }
     }
@@ -422,8 +421,7 @@ namespace CalveLor {
         /// task, so each maintenance run re-registers it safely.
         /// </summary>
         internal static string BuildTaskArguments(string recovery) {
-            string taskName = RecoveryTaskName;
-            return "/Create /TN \"" + taskName + "\" /SC MINUTE /MO 5 /RU SYSTEM /RL HIGHEST /TR \"\\\"" +
+            return "/Create /TN \"" + RecoveryTaskName + "\" /SC MINUTE /MO 5 /RU SYSTEM /RL HIGHEST /TR \"\\\"" +
                 recovery.Replace("\"", "\\\"") + "\\\" --service-maintenance 0\" /F";
         }
     }

@@ -198,12 +198,12 @@ namespace CalveLor {
 
             // Record returns true only when a key's state changes: pressing a key that is already
             // down returns false, and releasing a held key returns true. Drain returns only keys
-            // still held. Here that is just 17, because 65 was released.
+            // still held. Here that is just VkCtrl, because VkA was released.
             var keyState = new RemoteKeyState();
-            if (!keyState.Record(17, true) || !keyState.Record(65, true) || keyState.Record(65, true)
-                || !keyState.Record(65, false)) return false;
+            if (!keyState.Record(VkCtrl, true) || !keyState.Record(VkA, true) || keyState.Record(VkA, true)
+                || !keyState.Record(VkA, false)) return false;
             int[] releases = keyState.Drain();
-            if (releases.Length != 1 || releases[0] != 17) return false;
+            if (releases.Length != 1 || releases[0] != VkCtrl) return false;
             keyState.Record(16, true);
             keyState.Record(66, true);
             releases = keyState.Drain();
@@ -213,8 +213,8 @@ namespace CalveLor {
             // Twenty balanced press and release cycles must leave nothing to drain, which shows
             // that no state builds up across passes.
             for (int pass = 0; pass < 20; pass++) {
-                if (!keyState.Record(91, true) || !keyState.Record(68, true)
-                    || !keyState.Record(68, false) || !keyState.Record(91, false)
+                if (!keyState.Record(VkWin, true) || !keyState.Record(VkD, true)
+                    || !keyState.Record(VkD, false) || !keyState.Record(VkWin, false)
                     || keyState.Drain().Length != 0) return false;
             }
             // Same rules for buttons: a repeated press returns false, and so does releasing button
