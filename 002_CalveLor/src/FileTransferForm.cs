@@ -481,8 +481,7 @@ namespace CalveLor
         private void LoadLocal(string path)
         {
             _local.Revision++;
-            RemoteDirectoryResult result = FileBrowserUtil.ListDirectory(path);
-            ShowDirectory(_local, result);
+            ShowDirectory(_local, FileBrowserUtil.ListDirectory(path));
         }
 
         /// <summary>

@@ -174,7 +174,7 @@ namespace CalveLor
                 if (!_pending.TryAdd(id, answer)) throw new InvalidOperationException("전송 ID 충돌");
                 // Request layout: 16-byte ID, bare file name, 64-bit length, destination text and
                 // overwrite flag. Case 8 reads the last two only if bytes remain after the length.
-                var request = new Action<System.IO.BinaryWriter>(w =>
+                byte[] requestBytes = BinaryUtil.Build(w =>
                 {
                     w.Write(id.ToByteArray());
                     BinaryUtil.WriteString(w, info.Name);
@@ -182,7 +182,6 @@ namespace CalveLor
                     BinaryUtil.WriteString(w, destinationDirectory ?? "");
                     w.Write(overwrite);
                 });
-                byte[] requestBytes = BinaryUtil.Build(request);
                 var destination = destinationDirectory ?? "";
                 // Tree files pass a prefixed destination and stay quiet, so a folder transfer does
                 // not flood the status line with one message per file.
